@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace DalmeVia;
+
+public partial class MainWindow : Window
+{
+}
