@@ -86,7 +86,7 @@ public partial class MainWindow : Window
 		try {
 			var have = await Task.Run(Updates.Installed);
 			var latest = await Updates.LatestAsync();
-			ShowUpdateDot(Updates.Known.Select(known => new UpdateItem(known.Key, known.Name, have.GetValueOrDefault(known.Key), latest.GetValueOrDefault(known.Key))).ToList());
+			ShowUpdateDot(Updates.Known.Select(known => new UpdateItem(known.Id, known.Asked, have.GetValueOrDefault(known.Id), latest.GetValueOrDefault(known.Id))).ToList());
 		}
 		catch { /* тихая проверка: нет связи - шестерня остаётся без точки */ }
 	}
@@ -291,16 +291,15 @@ public partial class MainWindow : Window
 				fields.Add(new("secondSshHostCf", SecondCfLabel, Text(second, "sshHostCf") is { Length: > 0 } hostCf ? hostCf : "second-vps-cf"));
 				fields.Add(new("secondKey", SecondKeyLabel, Text(second, "key") is { Length: > 0 } key ? key : "second_vps_ed25519"));
 			}
-			var answer = await FormDialog.Ask(this, TargetsHead, TargetsOk, new[] { Lang.T(TargetsAddressNote), Lang.T(TargetsSecondNote), Lang.T(TargetsPortNote), Lang.T(TargetsEmptyNote) }, fields: fields, rows: rows);
+			var answer = await FormDialog.Ask(this, TargetsHead, TargetsOk, new[] { Lang.T(TargetsAddressNote), Lang.T(TargetsSecondNote), Lang.T(TargetsPortNote), Lang.T(TargetsEmptyNote) }, fields: fields, table: rows);
 			if (answer == null) return;
-			// The dialog writes its edits back into the row cells, so the answer file is built
-			// from rows, not from answer.Fields; cell order here must match the address, user,
-			// port order above.
+			// The dialog hands the edited cells back in answer.Table by row and cell key, so the
+			// answer file is built from it, not from the rows as they were shown.
 			var out_ = new Dictionary<string, object> { ["rows"] = rows.ToDictionary(row => row.Key, row => (object)new
 			{
-				address = row.Cells[0].Value,
-				user = row.Cells[1].Value,
-				sshPort = row.Cells[2].Value,
+				address = answer.Table[row.Key]["address"],
+				user = answer.Table[row.Key]["user"],
+				sshPort = answer.Table[row.Key]["port"],
 			}) };
 			// The second and server blocks are written only when their fields were shown, which
 			// happens only when targets.json had those objects.

@@ -66,6 +66,12 @@ public static class Updates
         public Dictionary<string, string> Latest { get; set; } = new();
     }
 
+    /// <summary>Forget the cached upstream numbers, so the next ask goes to the sources.</summary>
+    public static void Invalidate()
+    {
+        try { File.Delete(CacheFile); } catch { }
+    }
+
     /// <summary>
     /// The number inside some text, and nothing else: "Error: 6.22.19 is
     /// the latest" is still only its number, which is what a comparison

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace DalmeVia;
-
-public partial class MainWindow : Window
-{
-}

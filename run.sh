@@ -1,0 +1,9 @@
+#!/bin/bash
+# Starts DalmeVia on Linux: the Windows names the code calls (ssh.exe, 7z.exe, cmd.exe, …) resolve
+# through stubs/bin, and Tools/rclone/rclone.exe is Debian's rclone.
+set -e
+cd "$(dirname "$0")"
+mkdir -p Tools/rclone
+ln -sf "$(command -v rclone)" Tools/rclone/rclone.exe
+export PATH="$PWD/stubs/bin:$PATH"
+exec dotnet run --project 001_DalmeVia/src/DalmeVia.csproj -- "$@"
