@@ -11,4 +11,7 @@ public partial class MainWindow
     IReadOnlyList<string> SummaryLines(JsonElement state) => [];
 
     Task<bool> PrepareData() => Task.FromResult(false);
+
+    /// <summary>SETTINGS → ПАПКА ДАННЫХ → ВЫБРАТЬ: pick another data folder.</summary>
+    void ChooseDataFolder() { }
 }
