@@ -17,6 +17,8 @@ public sealed class ColourThemes
     {
         public string Plain { get; set; } = "";
         public List<Rule> Rules { get; set; } = [];
+        /// <summary>The window's brushes by resource key (AppBg, TextMain, Log*, Dot*...), as #RRGGBB.</summary>
+        public Dictionary<string, string> Window { get; set; } = [];
     }
 
     public Dictionary<string, ThemeSide> Themes { get; set; } = [];
