@@ -5,3 +5,30 @@ $DataRoot = if ($env:ABK_DATA) { $env:ABK_DATA } else { '' }
 
 # A path inside the data folder.
 function Join-Data([string] $Relative) { Join-Path $DataRoot $Relative }
+
+# The user's ssh profile folder.
+$SshProfile = Join-Path ([Environment]::GetFolderPath('UserProfile')) '.ssh'
+
+# A Windows service's state through sc.exe: running, stopped, ...; 'none' when there is none.
+function Get-ServiceState([string] $Name) {
+    try { $said = (& sc.exe query $Name 2>$null) -join "`n" } catch { return 'none' }
+    if ($said -match 'STATE\s*:\s*\d+\s+(\w+)') { return $Matches[1].ToLowerInvariant() }
+    'none'
+}
+
+# The sshd service; off Windows there is no service table, and a running sshd is the service.
+function Get-SshdState {
+    $state = Get-ServiceState 'sshd'
+    # sshd renames its process line, so it is known by its program file.
+    if ($state -eq 'none' -and -not $IsWindows -and (Get-Process | Where-Object Path -like '*/sshd')) { 'running' } else { $state }
+}
+
+# The JSON answer (last line starting with '{') of another script of Engine\Scripts; $null without one.
+function Get-Answer([string] $Script, [string[]] $Arguments = @()) {
+    $file = Join-Path $ProgramRoot 'Engine' 'Scripts' $Script
+    if (-not (Test-Path -LiteralPath $file)) { return $null }
+    try {
+        $line = & $file @Arguments 2>$null | ForEach-Object { "$_".Trim() } | Where-Object { $_.StartsWith('{') } | Select-Object -Last 1
+        if ($line) { $line | ConvertFrom-Json } else { $null }
+    } catch { $null }
+}

@@ -1,0 +1,166 @@
+using System.Reflection;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.Threading;
+using DalmeVia.Core;
+using DalmeVia.Views;
+using Xunit;
+
+namespace DalmeVia.Tests;
+
+/// <summary>J02 data folder, J17 setup lights and state, J18 scripts run by the bundled PowerShell.</summary>
+public class StateTests
+{
+    const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    static object? Call(object on, string name, params object[] args) => on.GetType().GetMethod(name, Own)!.Invoke(on, args);
+
+    static T Field<T>(object on, string name) => (T)on.GetType().GetField(name, Own)!.GetValue(on)!;
+
+    static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
+
+    /// <summary>Run posted work, and wait for background scripts, until the condition holds.</summary>
+    static void Until(Func<bool> done)
+    {
+        for (var i = 0; i < 1200 && !done(); i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(50); }
+        Assert.True(done());
+    }
+
+    /// <summary>A shown window on a new data folder that the program prepared; the settings' folder
+    /// comes back when the test ends.</summary>
+    static void WithData(Action<MainWindow, string> test)
+    {
+        var kept = Settings.Current.DataFolder;
+        var data = Directory.CreateTempSubdirectory("dalmevia-state-").FullName;
+        Settings.Current.DataFolder = data;
+        var window = new MainWindow();
+        try
+        {
+            var prepared = (Task<bool>)Call(window, "PrepareData")!;
+            Until(() => prepared.IsCompleted);
+            Assert.True(prepared.Result);
+            window.Show();
+            test(window, data);
+        }
+        finally
+        {
+            window.Close();
+            Settings.Current.DataFolder = kept;
+            Directory.Delete(data, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public void FirstStartAsksForTheFolderAndTheChosenOneIsPreparedAndShown()
+    {
+        var kept = Settings.Current.DataFolder;
+        var beside = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Paths.Root)!, $"dalmevia-data-{Guid.NewGuid():N}");
+        Directory.CreateDirectory(System.IO.Path.Combine(beside, "Tunnel"));
+        Settings.Current.DataFolder = "";
+        var window = new MainWindow();
+        try
+        {
+            window.Show();
+            Until(() => window.OwnedWindows.Count == 1);
+            var offered = window.OwnedWindows[0].GetLogicalDescendants().OfType<RadioButton>().Select(r => r.Tag as string).ToList();
+            Assert.Contains(beside, offered);
+            Assert.DoesNotContain(Paths.Root, offered);
+            Assert.Equal("*", offered[^1]);
+            window.OwnedWindows[0].Close();
+            Until(() => window.OwnedWindows.Count == 0);
+            Assert.False(DataRoot.Chosen);
+
+            Call(window, "ChooseDataFolder");
+            Until(() => window.OwnedWindows.Count == 1);
+            var dialog = window.OwnedWindows[0];
+            dialog.GetLogicalDescendants().OfType<RadioButton>().First(r => r.Tag as string == beside).IsChecked = true;
+            dialog.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Until(() => File.Exists(Targets.File_) && (string?)window.FindControl<Button>("DataBadge")!.Content == System.IO.Path.GetFileName(beside));
+            Assert.Equal(beside, Settings.Load().DataFolder);
+            Assert.Contains(Targets.Read(), t => t.Key == "base" && t.Lan == "127.0.0.1");
+            foreach (var folder in new[] { "Tunnel/SSH", "Tunnel/Export", "config/rclone" })
+                Assert.True(Directory.Exists(System.IO.Path.Combine(beside, folder)), folder);
+            Assert.Equal(System.IO.Path.Combine(beside, "Tunnel", "SSH"), Sources.Get("store").Root);
+        }
+        finally
+        {
+            window.Close();
+            Settings.Current.DataFolder = kept;
+            Settings.Current.Save();
+            Directory.Delete(beside, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public void SetupShowsEveryLightAndAStepsEndRepaintsThem() => WithData((window, data) =>
+    {
+        var states = Field<Dictionary<string, (string State, string Line)>>(window, "_dotStates");
+        window.FindControl<ToggleButton>("SetupButton")!.IsChecked = true;
+        Assert.True(window.FindControl<Grid>("SetupBar")!.IsVisible);
+        Assert.Equal(7, window.FindControl<StackPanel>("SetupPrimaryBar")!.Children.Count);
+        Assert.Equal(7, window.FindControl<StackPanel>("SetupToolsBar")!.Children.Count);
+        Assert.Equal("profile", window.FindControl<FilePanel>("LeftPanel")!.SourceKey);
+        Until(() => states["DotSetupTargets"].State == "ok");
+        Assert.Equal(((ISolidColorBrush)App.Ink("DotOk")).Color, ((ISolidColorBrush)Field<Dictionary<string, Ellipse>>(window, "_dots")["DotSetupTargets"].Fill!).Color);
+        Assert.Equal("idle", states["DotSetupTransport"].State);
+        Assert.Equal("idle", states["DotWg"].State);
+        Assert.Equal("idle", states["DotVpn"].State);
+
+        // A script job standing in for RCLONE.CONF: its end repaints the lights.
+        var script = System.IO.Path.Combine(data, "step.ps1");
+        File.WriteAllText(script, "Set-Content (Join-Path $env:ABK_DATA 'config/rclone/rclone.conf') \"[base]`ntype = sftp\"");
+        Field<JobRunner>(window, "_jobs").Enqueue([Scripts.Job("STEP", script, [], false, false)!]);
+        Until(() => states["DotSetupTransport"].State == "ok");
+    });
+
+    [AvaloniaFact]
+    public void StateButtonWritesTheSummaryOfTheScript() => WithData((window, data) =>
+    {
+        var journal = window.FindControl<SelectableTextBlock>("LogBox")!;
+        string Said() => string.Concat(journal.Inlines!.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text));
+        window.FindControl<Button>("RefreshButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Until(() => Said().Contains("данные: " + data));
+        Assert.Contains("программа: " + Paths.Root, Said());
+        Assert.Contains("rclone.conf: нет", Said());
+    });
+
+    [AvaloniaTheory]
+    [InlineData("warn", "r2", -1, "warn")]
+    [InlineData("", "r2", -1, "idle")]
+    [InlineData("warn", "r2", 1, "ok")]
+    [InlineData("idle", "r2", 30, "idle")]
+    [InlineData("warn", "", 1, "warn")]
+    public void OkIsTheCardsStateUnlessARecentReadProvesIt(string card, string proof, int minutesAgo, string expected)
+    {
+        var window = new MainWindow();
+        if (minutesAgo >= 0) Field<Dictionary<string, DateTime>>(window, "_proven")[proof] = DateTime.Now.AddMinutes(-minutesAgo);
+        Assert.Equal(expected, Call(window, "Ok", Json(card.Length > 0 ? $"{{\"r2\":\"{card}\"}}" : "{}"), "r2", proof));
+    }
+
+    [AvaloniaFact]
+    public void APanelsReadProvesItsCards()
+    {
+        var window = new MainWindow();
+        var panel = window.FindControl<FilePanel>("LeftPanel")!;
+        ((Action<FilePanel>)typeof(FilePanel).GetField("Proven", Own)!.GetValue(panel)!)(panel);
+        Assert.Equal("ok", Call(window, "Ok", Json("{\"transport\":\"idle\"}"), "transport", "transport"));
+    }
+
+    [AvaloniaFact]
+    public void SummaryNamesWhatIsThereAndWhatIsNot()
+    {
+        var window = new MainWindow();
+        var bare = (IReadOnlyList<string>)Call(window, "SummaryLines", Json("{\"data\":\"D\",\"keys\":[],\"rclone\":\"\",\"hosts\":2,\"sshd\":\"stopped\"}"))!;
+        foreach (var line in new[] { "данные: D", "ключи в профиле: нет", "rclone.conf: нет", "ключи R2: нет", "ключи хостов: 2", "sshd: заведена, stopped" })
+            Assert.Contains(line, bare);
+        var full = (IReadOnlyList<string>)Call(window, "SummaryLines", Json("{\"keys\":[\"a_ed25519\"],\"rclone\":\"C\",\"remotes\":[\"base\",\"r2\"],\"r2\":true,\"sshd\":\"running\"}"))!;
+        foreach (var line in new[] { "ключи в профиле: a_ed25519", "rclone.conf: C; remote: base, r2", "ключи R2: есть", "ключи хостов: 0", "sshd: работает" })
+            Assert.Contains(line, full);
+    }
+}
