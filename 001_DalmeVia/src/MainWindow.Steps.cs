@@ -1,12 +1,31 @@
 using System.Text.Json;
+using DalmeVia.Core;
 
 namespace DalmeVia;
 
+/// <summary>The SETUP steps' helpers: router notes, the addresses the rclone.conf build shows, and what
+/// follows the build.</summary>
 public partial class MainWindow
 {
-    static readonly IReadOnlyDictionary<string, string> RouterNotes = new Dictionary<string, string>();
+    /// <summary>Router key of targets.json → where the router stands, shown when picking one.</summary>
+    static readonly IReadOnlyDictionary<string, string> RouterNotes = new Dictionary<string, string>
+    {
+        ["router-home"] = "домашняя сеть: BASE, LAPTOP, HOME",
+        ["router-dad"] = "сеть DAD",
+    };
 
-    string TransportAddress(JsonElement state, string machine) => "";
+    /// <summary>A machine's address as Build-Transport -Describe gave it.</summary>
+    string TransportAddress(JsonElement state, string machine) =>
+        Text(state, machine) is { Length: > 0 } address ? address : Lang.T(NoAddress);
 
-    void TransportBuilt(JsonElement state) { }
+    /// <summary>The machines are read through the new rclone.conf from now on.</summary>
+    void TransportBuilt(JsonElement state)
+    {
+        Sources.Rebuild();
+        RefreshPanels();
+    }
+
+    /// <summary>A finished setup script changed what the lights show: read the state again.</summary>
+    partial void WireSteps() =>
+        _jobs.Finished += (job, _, _) => { if (job.File == Paths.Ps) RefreshState(); };
 }
