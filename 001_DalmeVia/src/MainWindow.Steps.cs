@@ -10,7 +10,7 @@ public partial class MainWindow
     /// <summary>Router key of targets.json → where the router stands, shown when picking one.</summary>
     static readonly IReadOnlyDictionary<string, string> RouterNotes = new Dictionary<string, string>
     {
-        ["router-home"] = "домашняя сеть: BASE, LAPTOP, HOME",
+        ["router-base"] = "сеть BASE: на нём WG-сервер",
         ["router-dad"] = "сеть DAD",
     };
 
@@ -24,8 +24,4 @@ public partial class MainWindow
         Sources.Rebuild();
         RefreshPanels();
     }
-
-    /// <summary>A finished setup script changed what the lights show: read the state again.</summary>
-    partial void WireSteps() =>
-        _jobs.Finished += (job, _, _) => { if (job.File == Paths.Ps) RefreshState(); };
 }
