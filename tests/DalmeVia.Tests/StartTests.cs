@@ -18,7 +18,7 @@ public class StartTests
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         var journal = window.FindControl<SelectableTextBlock>("LogBox")!;
         Assert.Contains("запуск", string.Concat(journal.Inlines!.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text)));
-        Assert.Equal("local", window.FindControl<FilePanel>("LeftPanel")!.SourceKey);
+        Assert.Equal(Sources.SectionOf(Settings.Current.Section).Left, window.FindControl<FilePanel>("LeftPanel")!.SourceKey);
         window.Close();
     }
 

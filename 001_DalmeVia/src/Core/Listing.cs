@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Text.Json;
 using Avalonia.Media;
 
 namespace DalmeVia.Core;
@@ -67,8 +68,48 @@ public static class Listing
         return sorted;
     }
 
+    /// <summary>How long a remote read may take before the road counts as silent.</summary>
+    const int ReadSeconds = 30;
+
     public static Task<Result> Read(string key, string path, RowPalette palette, CancellationToken cancel) =>
-        Task.Run(() => ReadLocal(path, palette, cancel), cancel);
+        Sources.Get(key).IsRemote ? ReadRemote(key, path, palette, cancel) : Task.Run(() => ReadLocal(path, palette, cancel), cancel);
+
+    /// <summary>`rclone lsjson` on the road Sources.SteadyPath gives, with its env.</summary>
+    static async Task<Result> ReadRemote(string key, string path, RowPalette palette, CancellationToken cancel)
+    {
+        var (remote, env) = Sources.SteadyPath(key, path);
+        var answer = await Rclone.Run(["lsjson", "--no-mimetype", remote], ReadSeconds, cancel, env);
+        if (answer.Code != 0) return new Result(null, Journal.ShortTrouble(answer.Output, remote), answer.TimedOut);
+        var rows = new List<FileRow>();
+        try
+        {
+            using var json = JsonDocument.Parse(answer.Output);
+            foreach (var entry in json.RootElement.EnumerateArray())
+            {
+                var name = entry.GetProperty("Name").GetString() ?? "";
+                bool dir = entry.TryGetProperty("IsDir", out var isDir) && isDir.GetBoolean();
+                DateTime? when = entry.TryGetProperty("ModTime", out var mod) && mod.TryGetDateTimeOffset(out var at) ? at.LocalDateTime : null;
+                long size = entry.TryGetProperty("Size", out var bytes) && bytes.TryGetInt64(out var n) ? Math.Max(0, n) : 0;
+                rows.Add(new FileRow { Name = name, IsDir = dir, Size = dir ? 0 : size, Modified = when, Colour = palette.For(name, dir, when) });
+            }
+        }
+        catch (Exception error) { return new Result(null, Journal.ShortTrouble(error.Message, remote), false); }
+        return new Result(rows, "", false);
+    }
+
+    /// <summary>A JSON answer of rclone on the source's road; null when rclone failed or said no JSON.</summary>
+    static async Task<JsonElement?> Ask(string verb, string key, string path, int seconds, CancellationToken cancel)
+    {
+        var (remote, env) = Sources.SteadyPath(key, path);
+        var answer = await Rclone.Run([verb, "--json", remote], seconds, cancel, env);
+        if (answer.Code != 0) return null;
+        try { using var json = JsonDocument.Parse(answer.Output); return json.RootElement.Clone(); }
+        catch { return null; }
+    }
+
+    static long? Number(JsonElement? from, string name) =>
+        from is { } json && json.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
+        && value.TryGetInt64(out var n) ? n : null;
 
     /// <summary>The drives of this machine at the root "", else the folder's entries.</summary>
     static Result ReadLocal(string path, RowPalette palette, CancellationToken cancel)
@@ -115,8 +156,8 @@ public static class Listing
         return drives;
     }
 
-    public static Task<long?> FolderSize(string key, string path, CancellationToken cancel) =>
-        Task.Run<long?>(() =>
+    public static async Task<long?> FolderSize(string key, string path, CancellationToken cancel) =>
+        Sources.Get(key).IsRemote ? Number(await Ask("size", key, path, 3600, cancel), "bytes") : await Task.Run<long?>(() =>
         {
             try
             {
@@ -128,11 +169,18 @@ public static class Listing
             catch { return null; }
         }, cancel);
 
-    public static Task<SpaceInfo?> Space(string key, string path, CancellationToken cancel) =>
-        Task.Run(() =>
+    public static async Task<SpaceInfo?> Space(string key, string path, CancellationToken cancel)
+    {
+        if (Sources.Get(key).IsRemote)
+        {
+            var about = await Ask("about", key, path, ReadSeconds, cancel);
+            return about == null ? null : new SpaceInfo(Number(about, "free") ?? -1, Number(about, "total") ?? 0);
+        }
+        return await Task.Run(() =>
         {
             if (path.Length == 0) return null;
             try { var drive = new DriveInfo(path); return new SpaceInfo(drive.AvailableFreeSpace, drive.TotalSize); }
             catch { return (SpaceInfo?)null; }
         }, cancel);
+    }
 }

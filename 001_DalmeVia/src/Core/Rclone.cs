@@ -6,7 +6,8 @@ namespace DalmeVia.Core;
 /// <summary>rclone, with the data folder's rclone.conf.</summary>
 public static class Rclone
 {
-    public sealed record Answer(int Code, string Output);
+    /// <summary>TimedOut: the time limit ended the run, not rclone.</summary>
+    public sealed record Answer(int Code, string Output, bool TimedOut = false);
 
     /// <summary>The data folder's rclone.conf, written by Build-Transport.ps1.</summary>
     public static string ConfigFile => DataRoot.File_(Path.Combine("config", "rclone", "rclone.conf"));
@@ -63,7 +64,7 @@ public static class Rclone
         {
             try { process.Kill(true); } catch { }
             cancel.ThrowIfCancellationRequested();
-            return new Answer(-1, Lang.T("вышло время") + "\n" + await errors);
+            return new Answer(-1, Lang.T("вышло время") + "\n" + await errors, true);
         }
         var said = await output;
         var trouble = await errors;
