@@ -54,19 +54,11 @@ public partial class MainWindow
         SetupButton.IsCheckedChanged += (_, _) =>
         {
             SetupBar.IsVisible = SetupButton.IsChecked == true;
-            if (!SetupBar.IsVisible) return;
-            var section = Sources.SectionOf("setup");
-            foreach (var panel in new[] { LeftPanel, RightPanel })
-                panel.SetSources(Sources.Of(section));
-            LeftPanel.Open(section.Left);
-            RightPanel.Open(section.Right);
-            RefreshState();
+            if (SetupBar.IsVisible) RefreshState();
         };
         RefreshButton.Click += (_, _) => { RefreshState(); ShowState(); };
         // A script job that ended may have changed what the lights show.
         _jobs.Finished += (job, _, _) => { if (job.File == Paths.Ps) RefreshState(); };
-        foreach (var panel in new[] { LeftPanel, RightPanel })
-            panel.Proven += read => Prove(read.SourceKey);
         DataBadge.Click += (_, _) => { if (DataRoot.Chosen) Shell(DataRoot.Path_); else ChooseDataFolder(); };
         ShowDataBadge();
         Opened += async (_, _) => await AskData(true);
