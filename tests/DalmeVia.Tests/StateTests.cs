@@ -101,7 +101,9 @@ public class StateTests
     public void SetupShowsEveryLightAndAStepsEndRepaintsThem() => WithData((window, data) =>
     {
         var states = Field<Dictionary<string, (string State, string Line)>>(window, "_dotStates");
-        window.FindControl<ToggleButton>("SetupButton")!.IsChecked = true;
+        var setup = window.FindControl<ToggleButton>("SetupButton")!;
+        setup.IsChecked = true;
+        setup.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.True(window.FindControl<Grid>("SetupBar")!.IsVisible);
         Assert.Equal(7, window.FindControl<StackPanel>("SetupPrimaryBar")!.Children.Count);
         Assert.Equal(7, window.FindControl<StackPanel>("SetupToolsBar")!.Children.Count);

@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(DalmeVia.Tests.TestApp))]
+// The tests share the program's statics (settings, sources, language), so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DalmeVia.Tests;
 
