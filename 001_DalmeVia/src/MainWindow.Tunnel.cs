@@ -1,8 +1,73 @@
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using DalmeVia.Core;
+
 namespace DalmeVia;
 
+/// <summary>The tunnels: SSH TUN's launchers from the Tunnel folder, and the power of the WireGuard
+/// tunnel to BASE on MidPower.</summary>
 public partial class MainWindow
 {
-    void External(string cmdFile, string title, string[] args) { }
+    partial void WireTunnel()
+    {
+        // The tooltip written in the XAML stays the head; PaintPower adds the state under it.
+        MidPower.Tag = ToolTip.GetTip(MidPower);
+        MidPower.Click += (_, _) => TogglePower();
+    }
 
-    void PaintPower(string power) { }
+    /// <summary>A queue job running Tunnel\&lt;cmdFile&gt; through cmd.exe, its output in the journal;
+    /// the launcher finds the bundled runtime on PATH. The lights are read again when it ends.</summary>
+    void External(string cmdFile, string title, string[] args)
+    {
+        if (Paths.Ps is not { } ps)
+        {
+            Journal.Add(Lang.T("[окно] не найден BriterelPs.exe: сценарии не запускаются"));
+            return;
+        }
+        var run = new Job { Title = title, File = "cmd.exe", Args = ["/c", Path.Combine(Paths.Root, "Tunnel", cmdFile), .. args] };
+        run.Env["PATH"] = Path.GetDirectoryName(ps) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        run.Env["ABK_DATA"] = DataRoot.Path_;
+        run.Env["ABK_ROOT"] = Paths.Root;
+        run.Env["NO_COLOR"] = "1";
+        Journal.Add(Lang.F("[окно] в очереди: {0}", Lang.T(title)));
+        _jobs.Enqueue([new Job
+        {
+            Title = title,
+            Work = async (_, cancel) =>
+            {
+                try { return await JobRunner.Run(run, cancel); }
+                finally { Dispatcher.UIThread.Post(RefreshState); }
+            },
+        }]);
+    }
+
+    /// <summary>MidPower: start the stopped tunnel service, stop the running one; Ctrl starts it even
+    /// where the networks overlap.</summary>
+    void TogglePower()
+    {
+        if (!NeedData()) return;
+        RunSetup("WG BASE: ПИТАНИЕ", "Set-TunnelPower.ps1", Ctrl ? ["-Force"] : [], null, async () =>
+        {
+            if (await Describe("Set-TunnelPower.ps1", "-Describe") is JsonElement state)
+                PaintPower(Text(state, "power"));
+        });
+    }
+
+    /// <summary>The power button after the service's state: on, off, or none (not made).</summary>
+    void PaintPower(string power)
+    {
+        if (MidPower.Content is Avalonia.Controls.Shapes.Path icon)
+        {
+            if (power == "on") icon.Stroke = App.Ink("Tangerine");
+            else icon.ClearValue(Avalonia.Controls.Shapes.Shape.StrokeProperty);
+        }
+        MidPower.Opacity = power is "on" or "off" ? 1 : 0.5;
+        ToolTip.SetTip(MidPower, MidPower.Tag + "\n" + (power switch
+        {
+            "on" => Lang.T("сейчас: туннель включён"),
+            "off" => Lang.T("сейчас: туннель выключен"),
+            _ => Lang.T("служба туннеля не заведена"),
+        }));
+    }
 }
