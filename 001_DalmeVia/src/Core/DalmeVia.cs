@@ -120,8 +120,8 @@ public static class PathGuard
     {
         // A trailing separator is added to both sides so that "D:\Music2" is not taken as inside
         // "D:\Music"; equal paths count as inside.
-        string c = RealPath(child).TrimEnd('\\') + "\\";
-        string p = RealPath(parent).TrimEnd('\\') + "\\";
+        string c = RealPath(child).TrimEnd('\\') + Path.DirectorySeparatorChar;
+        string p = RealPath(parent).TrimEnd('\\') + Path.DirectorySeparatorChar;
         return c.StartsWith(p, StringComparison.OrdinalIgnoreCase);
     }
 

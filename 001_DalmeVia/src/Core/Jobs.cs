@@ -26,9 +26,18 @@ public sealed class JobRunner
 {
     readonly Queue<Job> _queue = new();
     bool _running;
+    CancellationTokenSource? _stop;
+
+    /// <summary>rclone's one-line stats: the text after the level, and its percent.</summary>
+    static readonly System.Text.RegularExpressions.Regex Stats =
+        new(@"NOTICE:\s+(\S.*?, (\d+)%, .*)$", System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>A job ended: the job, its exit code, whether it was stopped.</summary>
     public event Action<Job, int, bool>? Finished;
+    /// <summary>A job started, or (null) the queue ran dry.</summary>
+    public event Action<Job?>? Running;
+    /// <summary>The running job's progress from rclone's stats: the text and the percent (any thread).</summary>
+    public event Action<string, int>? Progress;
 
     public void Enqueue(Job[] jobs)
     {
@@ -36,18 +45,29 @@ public sealed class JobRunner
         if (!_running) Next();
     }
 
+    /// <summary>End the running job and drop the queued ones.</summary>
+    public void Stop()
+    {
+        _queue.Clear();
+        _stop?.Cancel();
+    }
+
     async void Next()
     {
-        if (!_queue.TryDequeue(out var job)) { _running = false; return; }
+        if (!_queue.TryDequeue(out var job)) { _running = false; Running?.Invoke(null); return; }
         _running = true;
+        var stop = _stop = new CancellationTokenSource();
+        Running?.Invoke(job);
         Journal.Add("");
         Journal.Add("===== " + Lang.T(job.Title) + " =====");
         int code;
-        try { code = job.Work != null ? await job.Work(job, CancellationToken.None) : await Run(job, CancellationToken.None); }
-        catch (Exception error) { Journal.Add(error.Message); code = -1; }
-        Journal.Add("===== " + Lang.T(job.Title) + ": " + (code == 0 ? Lang.T("готово") : Lang.F("код {0}", code)));
-        if (code == 0) job.OnSuccess?.Invoke();
-        Finished?.Invoke(job, code, false);
+        void Line(string text) { if (Stats.Match(text) is { Success: true } m) Progress?.Invoke(m.Groups[1].Value, int.Parse(m.Groups[2].Value)); }
+        try { code = job.Work != null ? await job.Work(job, stop.Token) : await Run(job, stop.Token, Line); }
+        catch (Exception error) { if (!stop.IsCancellationRequested) Journal.Add(error.Message); code = -1; }
+        bool stopped = stop.IsCancellationRequested;
+        Journal.Add("===== " + Lang.T(job.Title) + ": " + (stopped ? Lang.T("остановлено") : code == 0 ? Lang.T("готово") : Lang.F("код {0}", code)));
+        if (code == 0 && !stopped) job.OnSuccess?.Invoke();
+        Finished?.Invoke(job, code, stopped);
         Next();
     }
 
@@ -67,7 +87,8 @@ public sealed class JobRunner
         {
             if (text == null) return;
             line?.Invoke(text);
-            if (job.Echo) Dispatcher.UIThread.Post(() => Journal.Add(text));
+            // The stats lines go to the status line, not the journal.
+            if (job.Echo && !Stats.IsMatch(text)) Dispatcher.UIThread.Post(() => Journal.Add(text));
         }
         process.OutputDataReceived += (_, e) => Said(e.Data);
         process.ErrorDataReceived += (_, e) => Said(e.Data);
