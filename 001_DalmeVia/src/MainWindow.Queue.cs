@@ -266,7 +266,9 @@ public partial class MainWindow
             {
                 bool unknown = false;
                 var code = await JobRunner.Run(plain, cancel, line => unknown |= line.Contains("--resync"));
-                return code != 0 && unknown ? await JobRunner.Run(first, cancel) : code;
+                if (code == 0 || !unknown) return code;
+                Journal.Add(Lang.T("[очередь] эта пара ещё не сверялась: первый прогон с --resync"));
+                return await JobRunner.Run(first, cancel);
             },
         }]);
     }

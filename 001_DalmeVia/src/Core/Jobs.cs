@@ -30,7 +30,7 @@ public sealed class JobRunner
 
     /// <summary>rclone's one-line stats: the text after the level, and its percent.</summary>
     static readonly System.Text.RegularExpressions.Regex Stats =
-        new(@"NOTICE:\s+(\S.*?, (\d+)%, .*)$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        new(@"NOTICE:\s+(\S.*?, (?:(\d+)%|-), .*ETA.*)$", System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>A job ended: the job, its exit code, whether it was stopped.</summary>
     public event Action<Job, int, bool>? Finished;
@@ -61,7 +61,7 @@ public sealed class JobRunner
         Journal.Add("");
         Journal.Add("===== " + Lang.T(job.Title) + " =====");
         int code;
-        void Line(string text) { if (Stats.Match(text) is { Success: true } m) Progress?.Invoke(m.Groups[1].Value, int.Parse(m.Groups[2].Value)); }
+        void Line(string text) { if (Stats.Match(text) is { Success: true } m && m.Groups[2].Success) Progress?.Invoke(m.Groups[1].Value, int.Parse(m.Groups[2].Value)); }
         try { code = job.Work != null ? await job.Work(job, stop.Token) : await Run(job, stop.Token, Line); }
         catch (Exception error) { if (!stop.IsCancellationRequested) Journal.Add(error.Message); code = -1; }
         bool stopped = stop.IsCancellationRequested;
