@@ -7,5 +7,8 @@ cd "$(dirname "$0")"
 mkdir -p Tools/rclone
 ln -sf "$(command -v rclone)" Tools/rclone/rclone.exe
 export PATH="$PWD/stubs/bin:$PATH"
+# Debian's rclone (1.60) cannot load the machine-wide CA bundle this variable names, and then no S3
+# remote (R2) answers; rclone finds the system certificates by itself.
+unset AWS_CA_BUNDLE
 [ "${1:-}" = test ] && exec dotnet test DalmeVia.sln
 exec dotnet run --project 001_DalmeVia/src/DalmeVia.csproj -- "$@"
