@@ -64,8 +64,8 @@ public static class MaskGroups
     }
 }
 
-/// <summary>How recently an entry was changed. Off, None and All all mean no limit.</summary>
-public enum AgeLimit { Off, None, All, Hour, Day, Week }
+/// <summary>How recently an entry was changed. Off, None and All are one value: no limit.</summary>
+public enum AgeLimit { Off, None = Off, All = Off, Hour, Day, Week }
 
 public static class AgeFilter
 {
