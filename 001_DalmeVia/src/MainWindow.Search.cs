@@ -46,6 +46,8 @@ public partial class MainWindow
         _search.Feed += (key, path, title, files) => Active.ShowFound(key, path, title, files);
         _search.Closed += (_, _) => _search = null;
         _search.Show(this);
+        // Activated follows the panel too, but not every desktop activates a new window at once.
+        _search.FollowPanel();
     }
 
     void OpenMasks()
@@ -62,7 +64,7 @@ public partial class MainWindow
     Control MaskWindow()
     {
         static TextBlock Caption(string text) => new()
-            { Text = Lang.T(text), Classes = { "caption" }, Width = 110, Margin = new(0, 6, 8, 0) };
+            { Text = Lang.T(text), Classes = { "caption" }, Width = 96, Margin = new(0, 6, 8, 0) };
         _maskBox = new TextBox { PlaceholderText = Lang.T("*.docx, pdf, 2026-*") };
         _maskBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) { MarkByMasks(false); e.Handled = true; } };
         _maskBox.TextChanged += (_, _) => MaskSync();
@@ -108,14 +110,14 @@ public partial class MainWindow
         add.Click += (_, _) => MarkByMasks(true);
         return new StackPanel
         {
-            Spacing = 8, Width = 640,
+            Spacing = 8, Width = 420,
             Children =
             {
                 new TextBlock { Text = Lang.T("Маски через запятую: *.docx, pdf, 2026-*"), Classes = { "note" } },
                 _maskBox, ages, _maskChips,
                 new DockPanel { Children = { Caption("НАБОРЫ"), _maskSets } },
-                new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8,
-                    Children = { save, _maskDrop, new Border { Width = 40 }, add, mark } },
+                new FlowRow { LineSpacing = 4, Children = { save, _maskDrop } },
+                new FlowRow { LineSpacing = 4, Children = { add, mark } },
             },
         };
     }

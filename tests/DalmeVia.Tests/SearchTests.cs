@@ -48,7 +48,6 @@ public class SearchTests
         Click(window.FindControl<Button>("MidSearch")!);
         window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.F, KeyModifiers = KeyModifiers.Control });
         var search = window.OwnedWindows.OfType<SearchWindow>().Single();
-        search.FollowPanel();
         search.SetKeys("/[/");
         search.Start();
         Assert.Contains("выражение не читается", search.StatusText);
