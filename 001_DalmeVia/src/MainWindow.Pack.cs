@@ -60,7 +60,7 @@ public partial class MainWindow
                 jobs.Add(new Job
                 {
                     Title = Lang.F("Упаковка: {0}", Path.GetFileName(bare) + kind.Ext),
-                    Work = (_, cancel) => PackOne(kind, sources, bare, o, cancel),
+                    Work = (_, cancel) => PackOne(kind, sources, bare, stem, o, cancel),
                     OnSuccess = () =>
                     {
                         if (--left == 0 && o.DeleteSource) _ = DeletePaths(key, sources);
@@ -71,7 +71,7 @@ public partial class MainWindow
         _jobs.Enqueue(jobs.ToArray());
     }
 
-    static async Task<int> PackOne(Archiver.Kind kind, List<string> sources, string bare, PackOptions o, CancellationToken cancel)
+    static async Task<int> PackOne(Archiver.Kind kind, List<string> sources, string bare, string stem, PackOptions o, CancellationToken cancel)
     {
         if (Archiver.SevenZip is not { } seven) { Journal.Add(Lang.T("[архив] 7z.exe не найден: ни в Tools, ни на PATH")); return -1; }
         Directory.CreateDirectory(Path.GetDirectoryName(bare)!);
@@ -81,7 +81,7 @@ public partial class MainWindow
         string[] quiet = ["-bso0", "-bsp0", "-y"];
         int level = int.Parse(o.Level);
         var tool = kind.Id == "zstd" ? Archiver.Zstd : kind.Id == "lz4" ? Archiver.Lz4 : seven;
-        var install = Archiver.SfxInstallPath(o.SfxEnv, o.SfxPath, Path.GetFileName(bare));
+        var install = Archiver.SfxInstallPath(o.SfxEnv, o.SfxPath, stem);
         var module = Archiver.Find([Path.Combine("Tools", "7-Zip", "7zSD.sfx")], ["7zSD.sfx"]);
         int code;
         if (tool == null) { Journal.Add(Lang.F("[архив] нет программы для {0}", kind.Label)); return -1; }
