@@ -10,5 +10,5 @@ export PATH="$PWD/stubs/bin:$PATH"
 # Debian's rclone (1.60) cannot load the machine-wide CA bundle this variable names, and then no S3
 # remote (R2) answers; rclone finds the system certificates by itself.
 unset AWS_CA_BUNDLE
-[ "${1:-}" = test ] && exec dotnet test DalmeVia.sln
+[ "${1:-}" = test ] && exec dotnet test DalmeVia.sln "${@:2}"
 exec dotnet run --project 001_DalmeVia/src/DalmeVia.csproj -- "$@"

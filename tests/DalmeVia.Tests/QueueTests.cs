@@ -20,6 +20,8 @@ public class QueueTests
         var root = Directory.CreateTempSubdirectory("dv-queue-").FullName;
         string a = Directory.CreateDirectory(Combine(root, "a")).FullName, b = Directory.CreateDirectory(Combine(root, "b")).FullName;
         Settings.Current = settings ?? new Settings();
+        // A chosen data folder keeps the first-start dialog away.
+        if (Settings.Current.DataFolder.Length == 0) Settings.Current.DataFolder = root;
         var window = new MainWindow();
         window.Show();
         Left(window).Go("local", a, "");
