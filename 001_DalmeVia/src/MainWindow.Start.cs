@@ -38,6 +38,7 @@ public partial class MainWindow : Window
 
         VersionText.Text = "DALMEVIA " + Paths.Version;
         Journal.Lines += lines => Dispatcher.UIThread.Post(() => Paint(lines));
+        Journal.Add(Lang.F("DalmeVia {0}: запуск; программа: {1}", Paths.Version, Paths.Root));
         AddHandler(KeyDownEvent, OnKey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddHandler(KeyUpEvent, (_, e) => _mods = e.KeyModifiers, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddHandler(PointerPressedEvent, (_, e) => _mods = e.KeyModifiers, Avalonia.Interactivity.RoutingStrategies.Tunnel, true);
@@ -56,7 +57,6 @@ public partial class MainWindow : Window
         WireTunnel();
         WirePages();
         WireRoutes();
-        Journal.Add(Lang.F("DalmeVia {0}: запуск; программа: {1}", Paths.Version, Paths.Root));
     }
 
     partial void WireLook();
