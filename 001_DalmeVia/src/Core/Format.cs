@@ -9,7 +9,7 @@ public static class Format
     static readonly string[] Units = ["КБ", "МБ", "ГБ", "ТБ", "ПБ"];
 
     /// <summary>Sizes in exact bytes instead of units.</summary>
-    public static bool ExactBytes { get; set; }
+    public static bool ExactBytes { get; }
 
     /// <summary>Bytes with thousands apart: 1 234 567.</summary>
     public static string Exact(long bytes) => bytes.ToString("#,0", Ru);
