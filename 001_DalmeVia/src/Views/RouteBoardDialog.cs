@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
+using DalmeVia.Core;
 
 namespace DalmeVia.Views;
 
@@ -25,16 +26,14 @@ public sealed record RouteBoardAnswer(Dictionary<string, string> Picked, RouteBo
 /// the picks hold for this session, or also become the default of the next starts.</summary>
 public static class RouteBoardDialog
 {
-    static string T(string text) => DalmeVia.Core.Lang.T(text);
-
     /// <summary>Null when closed, Esc or ОТМЕНА.</summary>
-    public static async System.Threading.Tasks.Task<RouteBoardAnswer?> Ask(Window owner, IReadOnlyList<RouteRow> rows)
+    public static async Task<RouteBoardAnswer?> Ask(Window owner, IReadOnlyList<RouteRow> rows)
     {
         RouteBoardAnswer? result = null;
         var picked = rows.ToDictionary(r => r.Key, r => r.Picked);
         var body = new StackPanel { Spacing = 10 };
-        body.Children.Add(new TextBlock { Text = T("Маршруты по машинам"), FontSize = 15, FontWeight = FontWeight.SemiBold });
-        body.Children.Add(new TextBlock { Text = T("АВТО выбирает проба. Время - до ближайшего узла маршрута; недоступные дороги в rclone.conf не собраны."),
+        body.Children.Add(new TextBlock { Text = Lang.T("Маршруты по машинам"), FontSize = 15, FontWeight = FontWeight.SemiBold });
+        body.Children.Add(new TextBlock { Text = Lang.T("АВТО выбирает проба. Время - до ближайшего узла маршрута; недоступные дороги в rclone.conf не собраны."),
             Classes = { "plain" }, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
         foreach (var row in rows)
         {
@@ -42,7 +41,7 @@ public static class RouteBoardDialog
             var toggles = new List<ToggleButton>();
             foreach (var option in row.Options)
             {
-                var toggle = new ToggleButton { Classes = { "switch" }, Content = T(option.Label), Tag = row.Key + "|" + option.Key,
+                var toggle = new ToggleButton { Classes = { "switch" }, Content = Lang.T(option.Label), Tag = row.Key + "|" + option.Key,
                     IsChecked = option.Key == row.Picked, IsEnabled = option.Live || option.Key == row.Picked, Margin = new Thickness(0, 0, 4, 4) };
                 ToolTip.SetTip(toggle, option.Note.Length > 0 ? option.Tip + "\n" + option.Note : option.Tip);
                 ToolTip.SetShowOnDisabled(toggle, true);
@@ -67,7 +66,7 @@ public static class RouteBoardDialog
             WindowStartupLocation = WindowStartupLocation.CenterOwner, CanResize = false, ShowInTaskbar = false };
         Button Action(string text, RouteBoardKind? kind)
         {
-            var button = new Button { Content = T(text), MinWidth = 118, MinHeight = 30, Margin = new Thickness(9, 0, 0, 0), Tag = kind, IsCancel = kind == null };
+            var button = new Button { Content = Lang.T(text), MinWidth = 118, MinHeight = 30, Margin = new Thickness(9, 0, 0, 0), Tag = kind, IsCancel = kind == null };
             button.Click += (_, _) =>
             {
                 if (kind is { } k) result = new RouteBoardAnswer(new Dictionary<string, string>(picked), k);
@@ -76,7 +75,7 @@ public static class RouteBoardDialog
             return button;
         }
         var always = Action("ПО УМОЛЧАНИЮ", RouteBoardKind.Default);
-        ToolTip.SetTip(always, T("Эти маршруты и на следующие запуски."));
+        ToolTip.SetTip(always, Lang.T("Эти маршруты и на следующие запуски."));
         var session = Action("НА ЭТОТ СЕАНС", RouteBoardKind.Session);
         session.IsDefault = true;
         session.Classes.Add("run");
