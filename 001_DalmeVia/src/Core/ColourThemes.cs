@@ -7,7 +7,7 @@ public sealed class ColourThemes
 {
     public sealed class Rule
     {
-        /// <summary>hour, day, week, month, folders, system, or the id of a mask family.</summary>
+        /// <summary>hour, day, week, month, folders, system; any other kind colours the mask family Family.</summary>
         public string Kind { get; set; } = "";
         public string Colour { get; set; } = "";
         public string Family { get; set; } = "";
