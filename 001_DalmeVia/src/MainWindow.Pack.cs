@@ -18,14 +18,6 @@ public partial class MainWindow
         _hotKeys[(Key.F9, KeyModifiers.Alt)] = Unpack;
     }
 
-    /// <summary>The active panel's folder on this machine, or null after saying why not.</summary>
-    string? LocalHere()
-    {
-        var here = Sources.LocalPath(Active.SourceKey, Active.Path);
-        if (here == null) { SetStatus(Lang.T(NotLocal)); Journal.Add("[архив] " + Lang.T(NotLocal)); }
-        return here;
-    }
-
     static T Copy<T>(T options) => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(options))!;
 
     static Task<int> Step(string file, IEnumerable<string> args, CancellationToken cancel, Action<string>? line = null) =>
@@ -33,7 +25,7 @@ public partial class MainWindow
 
     async void Pack()
     {
-        if (LocalHere() is not { } from) return;
+        if (LocalFolder(Active) is not { } from) return;
         var names = Active.Selection().Select(row => row.Name).ToList();
         if (names.Count == 0) return;
         var to = Sources.LocalPath(Other.SourceKey, Other.Path) ?? from;
@@ -129,7 +121,7 @@ public partial class MainWindow
 
     async void Unpack()
     {
-        if (LocalHere() is not { } from) return;
+        if (LocalFolder(Active) is not { } from) return;
         var picked = Active.Selection();
         var archives = picked.Where(row => !row.IsDir && Archiver.Volume(row.Name) == 1).Select(row => Path.Combine(from, row.Name)).ToList();
         if (archives.Count == 0) { SetStatus(Lang.T("среди отмеченного нет архивов")); return; }
