@@ -17,7 +17,7 @@ public partial class MainWindow
         _hotKeys[(Key.F4, KeyModifiers.None)] = Edit;
         ShareLinkButton.Click += (_, _) => ShareLinks();
         _hotKeys[(Key.F3, KeyModifiers.None)] = ShareLinks;
-        foreach (var panel in new[] { LeftPanel, RightPanel })
+        foreach (var panel in Panels)
             panel.TerminalAsked += OpenTerminal;
     }
 

@@ -20,7 +20,7 @@ public partial class MainWindow
         _hotKeys[(Key.F, KeyModifiers.Control)] = OpenSearch;
         _hotKeys[(Key.F7, KeyModifiers.Alt)] = OpenSearch;
         // Esc in a panel showing a found set goes back to the folder under it.
-        foreach (var panel in new[] { LeftPanel, RightPanel })
+        foreach (var panel in Panels)
             panel.ListArea.AddHandler(KeyDownEvent, (_, e) =>
             {
                 if (e.Key != Key.Escape || !panel.ShowingFound) return;

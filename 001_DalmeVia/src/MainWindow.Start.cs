@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         AddHandler(KeyDownEvent, OnKey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddHandler(KeyUpEvent, (_, e) => _mods = e.KeyModifiers, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddHandler(PointerPressedEvent, (_, e) => _mods = e.KeyModifiers, Avalonia.Interactivity.RoutingStrategies.Tunnel, true);
-        foreach (var panel in new[] { LeftPanel, RightPanel })
+        foreach (var panel in Panels)
             panel.Activated += SetActive;
         SetActive(LeftPanel);
 
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
     /// <summary>Read both panels again, after the sources changed.</summary>
     public void RefreshPanels()
     {
-        foreach (var panel in new[] { LeftPanel, RightPanel })
+        foreach (var panel in Panels)
         {
             panel.Refresh();
             panel.ReloadNow();
