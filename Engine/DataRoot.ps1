@@ -10,9 +10,10 @@ function Join-Data([string] $Relative) { Join-Path $DataRoot $Relative }
 $SshProfile = Join-Path ([Environment]::GetFolderPath('UserProfile')) '.ssh'
 
 # A Windows service's state through sc.exe: running, stopped, ...; 'none' when there is none.
+# The labels of sc.exe's answer follow the system's language, the state's name does not.
 function Get-ServiceState([string] $Name) {
     try { $said = (& sc.exe query $Name 2>$null) -join "`n" } catch { return 'none' }
-    if ($said -match 'STATE\s*:\s*\d+\s+(\w+)') { return $Matches[1].ToLowerInvariant() }
+    if ($said -match ':\s*\d\s+([A-Z_]+)\b') { return $Matches[1].ToLowerInvariant() }
     'none'
 }
 

@@ -8,9 +8,7 @@ $Service = 'WireGuardTunnel$base'
 $Conf = Join-Data 'Tunnel/WireGuard/base.conf'
 
 function Get-Power {
-    $said = & sc.exe query $Service 2>&1 | Out-String
-    # The labels of sc.exe's answer follow the system's language, the state's name does not.
-    if ($said -match ':\s*4\s+RUNNING') { 'on' } elseif ($said -match ':\s*\d\s+[A-Z_]+\b') { 'off' } else { 'none' }
+    switch (Get-ServiceState $Service) { 'none' { 'none' } 'running' { 'on' } default { 'off' } }
 }
 
 function ConvertTo-Number([string] $Address) {
