@@ -28,8 +28,6 @@ public partial class MainWindow
             ShowPage(Logic.None);
             e.Handled = true;
         }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        // ВЫБРАТЬ opens a dialog; the folder line follows when the window is back in front.
-        Activated += (_, _) => { if (_folderText != null) _folderText.Text = FolderText(); };
         ApplyButtonRow();
         CheckUpdatesQuietly();
     }

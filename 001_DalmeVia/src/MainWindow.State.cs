@@ -201,6 +201,7 @@ public partial class MainWindow
         await PrepareData();
         Sources.Rebuild();
         ShowDataBadge();
+        if (_folderText != null) _folderText.Text = FolderText();
         foreach (var panel in new[] { LeftPanel, RightPanel })
             if (DataSources.Contains(panel.SourceKey)) panel.Open(panel.SourceKey);
         RefreshPanels();
