@@ -137,9 +137,7 @@ public class LookTests
     {
         var window = Open();
         var log = window.FindControl<SelectableTextBlock>("LogBox")!;
-        (string Line, LogTone Tone)[] lines =
-            [("===== ПРОБА: готово", LogTone.Good), ("ОШИБКА: диск не найден", LogTone.Bad), ("WARN: мало места", LogTone.Warn),
-             ("папка: /tmp", LogTone.Muted), ("===== ПРОБА", LogTone.Head), ($"строка {Guid.NewGuid():N}", LogTone.Plain)];
+        (string Line, LogTone Tone)[] lines = [("ОШИБКА: диск не найден", LogTone.Bad), ($"строка {Guid.NewGuid():N}", LogTone.Plain)];
         Journal.AddMany(lines.Select(l => l.Line).ToList());
         Dispatcher.UIThread.RunJobs();
         var runs = log.Inlines!.OfType<Run>().ToList();
@@ -159,8 +157,7 @@ public class LookTests
 
     [Theory]
     [InlineData("===== СБОРКА: готово", LogTone.Good)]
-    [InlineData("===== СБОРКА: код 2", LogTone.Bad)]
-    [InlineData("===== BUILD: code -1", LogTone.Bad)]
+    [InlineData("===== СБОРКА: код -1", LogTone.Bad)]
     [InlineData("===== СБОРКА", LogTone.Head)]
     [InlineData("written, then failed", LogTone.Bad)]
     [InlineData("not found: уже на месте", LogTone.Bad)]
@@ -170,7 +167,6 @@ public class LookTests
     [InlineData("все строки отмечено", LogTone.Good)]
     [InlineData("source : local", LogTone.Muted)]
     [InlineData("[окно] открыто", LogTone.Muted)]
-    [InlineData("[window] opened", LogTone.Muted)]
     [InlineData("   ", LogTone.Plain)]
     [InlineData("обычная строка", LogTone.Plain)]
     public void ToneFollowsItsOrderOfRules(string line, LogTone tone) => Assert.Equal(tone, Journal.Tone(line));

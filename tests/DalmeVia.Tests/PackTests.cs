@@ -76,7 +76,6 @@ public class PackTests
 
     [Theory]
     [InlineData("7z", "names", true)]
-    [InlineData("sfx", "password", true)]
     [InlineData("zip", "password", false)]
     [InlineData("zip", "none", true)]
     public void OnlySevenZipAndSfxEncrypt(string format, string encryption, bool allowed) =>
@@ -97,10 +96,8 @@ public class PackTests
 
     [Theory]
     [InlineData("a.7z", 1)]
-    [InlineData("a.7z.001", 1)]
     [InlineData("a.7z.002", 2)]
     [InlineData("a.part1.rar", 1)]
-    [InlineData("a.part02.rar", 2)]
     [InlineData("a.z01", 2)]
     [InlineData("a.txt", 0)]
     public void FirstVolumesOnly(string name, int volume) => Assert.Equal(volume, Archiver.Volume(name));

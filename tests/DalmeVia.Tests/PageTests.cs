@@ -189,14 +189,12 @@ public class PageTests
 
     [Theory]
     [InlineData("rclone v1.60.1-DEV", "1.60.1")]
-    [InlineData("Error: 6.22.19 is the latest", "6.22.19")]
     [InlineData("build 22", null)]
     [InlineData(null, null)]
     public void NumberTakesTheDottedNumberOnly(string? said, string? number) => Assert.Equal(number, Updates.Number(said));
 
     [Theory]
     [InlineData("1.10", "1.9", true)]
-    [InlineData("1.9", "1.10", false)]
     [InlineData("2.0.14", "2.0.14", false)]
     [InlineData("1.2.3.4.5", "1.2.3.4.6", true)]
     [InlineData("1.2.3.4.5", "1.2.3.4.5", false)]

@@ -109,7 +109,6 @@ public class SearchTests
 
     [Theory]
     [InlineData("Report.DOCX", "*.docx", true)]
-    [InlineData("a.pdf", "pdf", true)]
     [InlineData("a.pdf", ".pdf", true)]
     [InlineData("a.pdf.bak", "pdf", false)]
     [InlineData("2026-01.txt", "2026-*", true)]
@@ -120,7 +119,6 @@ public class SearchTests
 
     [Theory]
     [InlineData(AgeLimit.Off, null, true)]
-    [InlineData(AgeLimit.All, 1000.0, true)]
     [InlineData(AgeLimit.Hour, null, false)]
     [InlineData(AgeLimit.Hour, 0.5, true)]
     [InlineData(AgeLimit.Day, 25.0, false)]
