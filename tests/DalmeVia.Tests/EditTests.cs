@@ -11,16 +11,6 @@ namespace DalmeVia.Tests;
 
 public class EditTests
 {
-    /// <summary>A program that writes its folder and arguments into said.txt beside it.</summary>
-    static string Recorder(string name, out string said)
-    {
-        var dir = Directory.CreateTempSubdirectory("dv-tool-").FullName;
-        said = Combine(dir, "said.txt");
-        Put(Combine(dir, name), $"#!/bin/sh\necho \"$PWD|$*\" > '{said}'\n");
-        File.SetUnixFileMode(Combine(dir, name), (UnixFileMode)0b111_101_101);
-        return Combine(dir, name);
-    }
-
     [AvaloniaFact]
     public void F4OpensTheCursorFileInTheOwnEditor()
     {
@@ -51,7 +41,7 @@ public class EditTests
         left.Open("base");
         left.FocusList();
         Press(window, Key.Enter, RawInputModifiers.Control);
-        Assert.Contains("панель стоит не на диске этой машины", Said(window));
+        Assert.Contains("панель стоит не на диске этой машины", Log(window));
     }
 
     [Theory]
@@ -89,13 +79,13 @@ public class EditTests
             $"[r2]\ntype = s3\nprovider = Other\naccess_key_id = k\nsecret_access_key = s\nendpoint = http://127.0.0.1:{port}\n");
         var (window, _, _) = Open(new Settings { DataFolder = data });
         Press(window, Key.F3);
-        Assert.Contains("только файлы R2", Said(window));
+        Assert.Contains("только файлы R2", Log(window));
 
         var left = Left(window);
         left.ShowFound("share", "", "найдено", [new("a", "a", 1, null), new("b", "b", 1, null), new("c", "c", 1, null)]);
         left.Rows[0].Checked = left.Rows[2].Checked = true;
         Press(window, Key.F3);
-        Until(() => Said(window).Contains("в буфере ссылок: 2"));
+        Until(() => Log(window).Contains("в буфере ссылок: 2"));
         var links = (await window.Clipboard!.TryGetTextAsync())!.Split(Environment.NewLine);
         Assert.Equal(2, links.Length);
         Assert.Contains("/briterel-share/a?", links[0]);

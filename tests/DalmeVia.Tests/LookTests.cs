@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -19,26 +18,15 @@ public class LookAlone;
 [Collection(typeof(LookAlone))]
 public class LookTests
 {
-    static void Press(Control control) =>
-        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
-
-    static MainWindow Open()
-    {
-        var window = new MainWindow();
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
     static Color Colour(IBrush? brush) => ((ISolidColorBrush)brush!).Color;
 
     [AvaloniaFact]
     public void ThemeMenuRepaintsWindowRowsAndJournal()
     {
-        var window = Open();
+        var window = Shown();
         try
         {
-            Press(window.FindControl<MenuItem>("ThemeLight")!);
+            Click(window.FindControl<MenuItem>("ThemeLight")!);
             Assert.Equal("light", Settings.Current.Look);
             Assert.True(window.FindControl<MenuItem>("ThemeLight")!.IsChecked);
             Assert.False(window.FindControl<MenuItem>("ThemeVault")!.IsChecked);
@@ -49,7 +37,7 @@ public class LookTests
         }
         finally
         {
-            Press(window.FindControl<MenuItem>("ThemeVault")!);
+            Click(window.FindControl<MenuItem>("ThemeVault")!);
             window.Close();
         }
         Assert.Equal(Color.Parse("#0E1317"), Colour(App.Ink("AppBg")));
@@ -58,18 +46,18 @@ public class LookTests
     [AvaloniaFact]
     public void LangButtonTurnsTheWindowIntoEnglishAndBack()
     {
-        var window = Open();
+        var window = Shown();
         var lang = window.FindControl<Button>("LangButton")!;
         var copy = window.FindControl<Button>("CopyLogButton")!;
         bool Shows(string text) => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
         try
         {
-            Press(lang);
+            Click(lang);
             Assert.Equal("EN", lang.Content);
             Assert.Equal("COPY", copy.Content);
             Assert.Equal("Clear the log panel. The log file in logs stays.", ToolTip.GetTip(window.FindControl<Button>("ClearLogButton")!));
             Assert.True(Shows("F5 COPY") && Shows("LOG"));
-            Press(lang);
+            Click(lang);
             Assert.Equal("RU", lang.Content);
             Assert.Equal("КОПИРОВАТЬ", copy.Content);
             Assert.True(Shows("F5 КОПИРОВАТЬ") && Shows("ЖУРНАЛ"));
@@ -135,7 +123,7 @@ public class LookTests
     [AvaloniaFact]
     public async Task JournalLinesLandTonedThenCopyAndClear()
     {
-        var window = Open();
+        var window = Shown();
         var log = window.FindControl<SelectableTextBlock>("LogBox")!;
         (string Line, LogTone Tone)[] lines = [("ОШИБКА: диск не найден", LogTone.Bad), ($"строка {Guid.NewGuid():N}", LogTone.Plain)];
         Journal.AddMany(lines.Select(l => l.Line).ToList());
@@ -144,12 +132,12 @@ public class LookTests
         foreach (var (line, tone) in lines)
             Assert.Same(App.Ink("Log" + tone), runs.Last(r => r.Text == line + "\n").Foreground);
 
-        Press(window.FindControl<Button>("CopyLogButton")!);
+        Click(window.FindControl<Button>("CopyLogButton")!);
         Dispatcher.UIThread.RunJobs();
         var copied = await window.Clipboard!.TryGetTextAsync();
         Assert.Equal(string.Concat(runs.Select(r => r.Text)), copied);
 
-        Press(window.FindControl<Button>("ClearLogButton")!);
+        Click(window.FindControl<Button>("ClearLogButton")!);
         Assert.Empty(log.Inlines!);
         Assert.Contains(lines[^1].Line, File.ReadAllText(Path.Combine(Paths.Logs, $"gui-{DateTime.Now:yyyyMMdd}.log")));
         window.Close();

@@ -34,14 +34,6 @@ public class PageTests
         return latest;
     }
 
-    static MainWindow Shown()
-    {
-        var window = new MainWindow();
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
     static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
     static T Captioned<T>(Window window, string caption) where T : ContentControl =>
@@ -55,16 +47,6 @@ public class PageTests
         window.MouseUp(at, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
     }
-
-    static void Until(Func<bool> done, int seconds = 30)
-    {
-        for (var end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end; Thread.Sleep(20))
-            Dispatcher.UIThread.RunJobs();
-        Assert.True(done());
-    }
-
-    static string Journal(Window window) =>
-        string.Concat(Named<SelectableTextBlock>(window, "LogBox").Inlines!.OfType<Run>().Select(r => r.Text));
 
     [AvaloniaTheory]
     [InlineData(false)]
@@ -106,13 +88,9 @@ public class PageTests
     public void AboutPageOpensADocumentWithTheSystemOpener()
     {
         Answered();
-        var bin = Directory.CreateTempSubdirectory("opener-");
-        var said = System.IO.Path.Combine(bin.FullName, "said");
-        var opener = System.IO.Path.Combine(bin.FullName, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > '{said}'\n");
-        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var bin = System.IO.Path.GetDirectoryName(Recorder("xdg-open", out var said))!;
         var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin.FullName + ":" + path);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         try
         {
             var window = Shown();
@@ -122,7 +100,7 @@ public class PageTests
             Click(window, Captioned<Button>(window, "РУКОВОДСТВО"));
             Until(() => File.Exists(said));
             var guide = System.IO.Path.Combine(Paths.Root, "Docs", "USER_GUIDE_" + (Lang.Code == "ru" ? "RU" : "EN") + ".md");
-            Assert.Equal(guide, File.ReadAllText(said).Trim());
+            Assert.EndsWith("|" + guide, File.ReadAllText(said).Trim());
             Assert.True(File.Exists(guide));
             Click(window, about);
             Assert.False(Named<Border>(window, "SettingsHost").IsVisible);
@@ -131,7 +109,7 @@ public class PageTests
         finally
         {
             Environment.SetEnvironmentVariable("PATH", path);
-            bin.Delete(true);
+            Directory.Delete(bin, true);
             Updates.Invalidate();
         }
     }
@@ -177,10 +155,10 @@ public class PageTests
         var window = Shown();
         Click(window, Named<ToggleButton>(window, "SettingsButton"));
         Click(window, Captioned<Button>(window, "ОБНОВИТЬ"));
-        Until(() => Journal(window).Contains("===== ОБНОВЛЕНИЕ ИНСТРУМЕНТОВ: "), 120);
+        Until(() => Log(window).Contains("===== ОБНОВЛЕНИЕ ИНСТРУМЕНТОВ: "), 120);
         // Here the sources do not answer (or the builds are Windows ones): it says what did not come.
-        Assert.Contains("Не скачалось: rclone, cloudflared, Windows Terminal, PeaZip, Microsoft Edit, micro", Journal(window));
-        Assert.Contains("ОБНОВЛЕНИЕ ИНСТРУМЕНТОВ: код 1", Journal(window));
+        Assert.Contains("Не скачалось: rclone, cloudflared, Windows Terminal, PeaZip, Microsoft Edit, micro", Log(window));
+        Assert.Contains("ОБНОВЛЕНИЕ ИНСТРУМЕНТОВ: код 1", Log(window));
         // The job's end dropped the cached answer and asked again.
         Until(() => File.Exists(CacheFile));
         window.Close();

@@ -4,7 +4,6 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using DalmeVia.Core;
 using DalmeVia.Views;
@@ -51,20 +50,6 @@ sealed class TestData : IDisposable
         Directory.Delete(Root, true);
     }
 
-    /// <summary>Let posted work run until the condition holds.</summary>
-    public static void Until(Func<bool> done)
-    {
-        var end = DateTime.Now.AddSeconds(40);
-        while (!done())
-        {
-            Assert.True(DateTime.Now < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
-    }
-
-    public static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     public static ToggleButton SourceButton(FilePanel panel, string key) =>
         panel.FindControl<Panel>("SourceRow")!.Children.OfType<ToggleButton>().Single(b => (string?)b.Tag == key);
 }
@@ -83,12 +68,12 @@ public class PanelTests
         ToggleButton Section(Window w, string label) => w.FindControl<StackPanel>("SectionRow")!.Children.OfType<ToggleButton>().Single(b => (string?)b.Content == label);
         var (left, right) = Panels(window);
         Assert.Throws<InvalidOperationException>(() => Section(window, "SETUP"));
-        TestData.Click(Section(window, "TUNNEL"));
+        Click(Section(window, "TUNNEL"));
         Assert.Equal(("base", "local"), (left.SourceKey, right.SourceKey));
         Assert.Contains(window.FindControl<FlowRow>("Bar")!.Children, c => c is Button { Content: "PORT 22 TCP PING" });
-        TestData.Click(Section(window, "CLOUDS"));
+        Click(Section(window, "CLOUDS"));
         Assert.Contains("Google Drive", ToolTip.GetTip(TestData.SourceButton(left, "gdrive")) as string);
-        TestData.Click(window.FindControl<Button>("PinButton")!);
+        Click(window.FindControl<Button>("PinButton")!);
         window.Close();
         var again = new MainWindow();
         again.Show();
@@ -109,11 +94,11 @@ public class PanelTests
         window.Show();
         var panel = window.FindControl<FilePanel>("LeftPanel")!;
         panel.Open(key, Path.Combine(data.Root, "f"));
-        TestData.Until(() => panel.Rows.Count == 3 && panel.StatusText.Contains("свободно"));
+        Until(() => panel.Rows.Count == 3 && panel.StatusText.Contains("свободно"));
         Assert.Equal(["sub", "a.txt", "b.txt"], panel.Rows.Select(r => r.Name));
         panel.FocusList();
         window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
-        TestData.Until(() => panel.Rows[0].Counted >= 0);
+        Until(() => panel.Rows[0].Counted >= 0);
         Assert.Contains("ОТМЕЧЕНО: 1 · 5 Б", panel.StatusText);
         window.KeyPress(Key.F, RawInputModifiers.None, PhysicalKey.F, "f");
         Assert.True(panel.QuickOn);
@@ -134,13 +119,13 @@ public class PanelTests
         var (left, right) = Panels(window);
         left.Open("local", data.Root);
         right.Open("base", dir);
-        TestData.Click(window.FindControl<Button>("MidSwap")!);
+        Click(window.FindControl<Button>("MidSwap")!);
         Assert.Equal(("base", dir, "local", data.Root), (left.SourceKey, left.Path, right.SourceKey, right.Path));
-        TestData.Until(() => left.Rows.Count == 2);
+        Until(() => left.Rows.Count == 2);
         left.SetMarks(true);
         foreach (var (button, said) in new[] { ("MidNames", "a.txt\nb.txt"), ("MidPaths", $"base:{dir}/a.txt\nbase:{dir}/b.txt") })
         {
-            TestData.Click(window.FindControl<Button>(button)!);
+            Click(window.FindControl<Button>(button)!);
             Dispatcher.UIThread.RunJobs();
             Assert.Equal(said.Replace("\n", Environment.NewLine), await window.Clipboard!.TryGetTextAsync());
         }

@@ -2,8 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DalmeVia.Core;
 using DalmeVia.Views;
@@ -38,19 +36,9 @@ public class QueueTests
     internal static FilePanel Left(Window window) => window.FindControl<FilePanel>("LeftPanel")!;
 
     internal static void Click(Window window, string name) =>
-        window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Ui.Click(window.FindControl<Button>(name)!);
 
     internal static void Point(FilePanel panel, int count) => panel.FindControl<DataGrid>("List")!.SelectedItem = Rows(panel, count)[0];
-
-    internal static void Until(Func<bool> done, int seconds = 30)
-    {
-        for (var end = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(20))
-        {
-            Assert.True(DateTime.Now < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
 
     internal static IReadOnlyList<FileRow> Rows(FilePanel panel, int count)
     {
@@ -62,9 +50,6 @@ public class QueueTests
     internal static void Press(Window window, Key key, RawInputModifiers mods = RawInputModifiers.None) =>
         window.KeyPress(key, mods, PhysicalKey.None, null);
 
-    internal static string Said(Window window) => string.Concat(window.FindControl<SelectableTextBlock>("LogBox")!
-        .Inlines!.OfType<Avalonia.Controls.Documents.Run>().Select(run => run.Text));
-
     static bool Idle(Window window) => !window.FindControl<Button>("StopButton")!.IsEnabled;
 
     /// <summary>The dialog's texts; the text goes into its box and its OK is pressed.</summary>
@@ -74,7 +59,7 @@ public class QueueTests
         var dialog = window.OwnedWindows[^1];
         var said = string.Join("\n", dialog.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text));
         if (text != null) dialog.GetVisualDescendants().OfType<TextBox>().First().Text = text;
-        dialog.GetVisualDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Ui.Click(dialog.GetVisualDescendants().OfType<Button>().First(button => button.IsDefault));
         Until(() => !window.OwnedWindows.Contains(dialog));
         return said;
     }
@@ -100,7 +85,7 @@ public class QueueTests
         window.FindControl<FilePanel>("RightPanel")!.Go("local", Combine(a, "d"), "");
         foreach (var row in Rows(Left(window), 2)) row.Checked = row.Name == "d";
         Press(window, Key.F5);
-        Assert.Contains("приёмник внутри источника", Said(window));
+        Assert.Contains("приёмник внутри источника", Log(window));
         Assert.True(Idle(window));
     }
 
@@ -148,7 +133,7 @@ public class QueueTests
         Put(Combine(b, "w"), "right");
         Click(window, "SyncBiButton");
         Until(() => File.Exists(Combine(a, "w")) && Idle(window), 60);
-        Assert.Contains("BISYNC ⇄: готово", Said(window));
+        Assert.Contains("BISYNC ⇄: готово", Log(window));
     }
 
     [AvaloniaFact]

@@ -1,11 +1,8 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using DalmeVia.Core;
 using DalmeVia.Views;
 using Xunit;
@@ -14,15 +11,6 @@ namespace DalmeVia.Tests;
 
 public class SearchTests
 {
-    internal static void Until(Func<bool> done)
-    {
-        for (var stop = DateTime.Now.AddSeconds(60); !done() && DateTime.Now < stop; Thread.Sleep(20)) Dispatcher.UIThread.RunJobs();
-        Assert.True(done());
-    }
-
-    internal static string Log(Window window) =>
-        string.Concat(window.FindControl<SelectableTextBlock>("LogBox")!.Inlines!.OfType<Run>().Select(r => r.Text));
-
     internal static string Folder(params string[] files)
     {
         var dir = Directory.CreateTempSubdirectory("dv-").FullName;
@@ -33,8 +21,6 @@ public class SearchTests
         }
         return dir;
     }
-
-    internal static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
     public void SearchFindsGoesToTheFileAndFeedsThePanelUntilEsc()

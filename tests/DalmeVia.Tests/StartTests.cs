@@ -16,8 +16,7 @@ public class StartTests
         Assert.Equal("DALMEVIA " + Paths.Version, window.FindControl<TextBlock>("VersionText")!.Text);
         Assert.NotEqual("", Paths.Version);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        var journal = window.FindControl<SelectableTextBlock>("LogBox")!;
-        Assert.Contains("запуск", string.Concat(journal.Inlines!.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text)));
+        Assert.Contains("запуск", Log(window));
         Assert.Equal(Sources.SectionOf(Settings.Current.Section).Left, window.FindControl<FilePanel>("LeftPanel")!.SourceKey);
         window.Close();
     }

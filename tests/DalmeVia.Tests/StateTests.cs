@@ -4,10 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
-using Avalonia.Threading;
 using DalmeVia.Core;
 using DalmeVia.Views;
 using Xunit;
@@ -24,13 +22,6 @@ public class StateTests
     static T Field<T>(object on, string name) => (T)on.GetType().GetField(name, Own)!.GetValue(on)!;
 
     static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
-
-    /// <summary>Run posted work, and wait for background scripts, until the condition holds.</summary>
-    static void Until(Func<bool> done)
-    {
-        for (var i = 0; i < 1200 && !done(); i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(50); }
-        Assert.True(done());
-    }
 
     /// <summary>A shown window on a new data folder that the program prepared; the settings' folder
     /// comes back when the test ends.</summary>
@@ -80,7 +71,7 @@ public class StateTests
             Until(() => window.OwnedWindows.Count == 1);
             var dialog = window.OwnedWindows[0];
             dialog.GetLogicalDescendants().OfType<RadioButton>().First(r => r.Tag as string == beside).IsChecked = true;
-            dialog.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Click(dialog.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault));
             Until(() => File.Exists(Targets.File_) && (string?)window.FindControl<Button>("DataBadge")!.Content == System.IO.Path.GetFileName(beside));
             Assert.Equal(beside, Settings.Load().DataFolder);
             Assert.Contains(Targets.Read(), t => t.Key == "base" && t.Lan == "127.0.0.1");
@@ -103,7 +94,7 @@ public class StateTests
         var states = Field<Dictionary<string, (string State, string Line)>>(window, "_dotStates");
         var setup = window.FindControl<ToggleButton>("SetupButton")!;
         setup.IsChecked = true;
-        setup.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(setup);
         Assert.True(window.FindControl<Grid>("SetupBar")!.IsVisible);
         Assert.Equal(7, window.FindControl<StackPanel>("SetupPrimaryBar")!.Children.Count);
         Assert.Equal(7, window.FindControl<StackPanel>("SetupToolsBar")!.Children.Count);
@@ -124,12 +115,10 @@ public class StateTests
     [AvaloniaFact]
     public void StateButtonWritesTheSummaryOfTheScript() => WithData((window, data) =>
     {
-        var journal = window.FindControl<SelectableTextBlock>("LogBox")!;
-        string Said() => string.Concat(journal.Inlines!.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text));
-        window.FindControl<Button>("RefreshButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Until(() => Said().Contains("данные: " + data));
-        Assert.Contains("программа: " + Paths.Root, Said());
-        Assert.Contains("rclone.conf: нет", Said());
+        Click(window.FindControl<Button>("RefreshButton")!);
+        Until(() => Log(window).Contains("данные: " + data));
+        Assert.Contains("программа: " + Paths.Root, Log(window));
+        Assert.Contains("rclone.conf: нет", Log(window));
     });
 
     [AvaloniaTheory]

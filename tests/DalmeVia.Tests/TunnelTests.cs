@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
 using DalmeVia.Core;
 using Xunit;
 
@@ -131,10 +129,8 @@ public class TunnelTests
             var power = window.FindControl<Button>("MidPower")!;
             foreach (var (now, running) in new[] { ("включён", true), ("выключен", false) })
             {
-                power.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                for (var until = DateTime.Now.AddSeconds(90); !$"{ToolTip.GetTip(power)}".Contains(now) && DateTime.Now < until; Thread.Sleep(100))
-                    Dispatcher.UIThread.RunJobs();
-                Assert.Contains(now, $"{ToolTip.GetTip(power)}");
+                Click(power);
+                Until(() => $"{ToolTip.GetTip(power)}".Contains(now), 90);
                 Assert.Equal(running, Sc("query", "WireGuardTunnel$base").Contains("RUNNING"));
                 Assert.Equal(running, ((Avalonia.Controls.Shapes.Path)power.Content!).Stroke == App.Ink("Tangerine"));
             }
