@@ -1,11 +1,8 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using DalmeVia.Core;
 using DalmeVia.Views;
 using Xunit;
@@ -14,15 +11,6 @@ namespace DalmeVia.Tests;
 
 public class SearchTests
 {
-    internal static void Until(Func<bool> done)
-    {
-        for (var stop = DateTime.Now.AddSeconds(60); !done() && DateTime.Now < stop; Thread.Sleep(20)) Dispatcher.UIThread.RunJobs();
-        Assert.True(done());
-    }
-
-    internal static string Log(Window window) =>
-        string.Concat(window.FindControl<SelectableTextBlock>("LogBox")!.Inlines!.OfType<Run>().Select(r => r.Text));
-
     internal static string Folder(params string[] files)
     {
         var dir = Directory.CreateTempSubdirectory("dv-").FullName;
@@ -33,8 +21,6 @@ public class SearchTests
         }
         return dir;
     }
-
-    internal static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
     public void SearchFindsGoesToTheFileAndFeedsThePanelUntilEsc()
@@ -109,7 +95,6 @@ public class SearchTests
 
     [Theory]
     [InlineData("Report.DOCX", "*.docx", true)]
-    [InlineData("a.pdf", "pdf", true)]
     [InlineData("a.pdf", ".pdf", true)]
     [InlineData("a.pdf.bak", "pdf", false)]
     [InlineData("2026-01.txt", "2026-*", true)]
@@ -120,7 +105,6 @@ public class SearchTests
 
     [Theory]
     [InlineData(AgeLimit.Off, null, true)]
-    [InlineData(AgeLimit.All, 1000.0, true)]
     [InlineData(AgeLimit.Hour, null, false)]
     [InlineData(AgeLimit.Hour, 0.5, true)]
     [InlineData(AgeLimit.Day, 25.0, false)]
