@@ -24,8 +24,17 @@ function Get-SshdState {
     if ($state -eq 'none' -and -not $IsWindows -and (Get-Process | Where-Object Path -like '*/sshd')) { 'running' } else { $state }
 }
 
+# The known_hosts file SSH-KEYSCAN writes: the one rclone.conf names in known_hosts_file, else the
+# data folder's Tunnel/SSH/known_hosts.
+function Get-KnownHostsFile {
+    $conf = Join-Data 'config/rclone/rclone.conf'
+    $named = if (Test-Path -LiteralPath $conf) { Select-String -LiteralPath $conf -Pattern '^\s*known_hosts_file\s*=\s*(.+?)\s*$' | Select-Object -First 1 }
+    if ($named) { $named.Matches[0].Groups[1].Value } else { Join-Data 'Tunnel/SSH/known_hosts' }
+}
+
 # The JSON answer (last line starting with '{') of another script of Engine\Scripts; $null without one.
-function Get-Answer([string] $Script, [string[]] $Arguments = @()) {
+# The arguments go by name (@{ Describe = $true } is the switch -Describe).
+function Get-Answer([string] $Script, [hashtable] $Arguments = @{}) {
     $file = Join-Path $ProgramRoot 'Engine' 'Scripts' $Script
     if (-not (Test-Path -LiteralPath $file)) { return $null }
     try {

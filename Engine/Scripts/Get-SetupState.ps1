@@ -21,9 +21,9 @@ if ($hasTargets) {
     }
 }
 
-# Host keys: how many of those machines known_hosts knows (ssh-keygen -F also reads hashed lines).
+# Host keys: how many of those machines the known_hosts of SSH-KEYSCAN knows (ssh-keygen -F also reads hashed lines).
 $known = 0
-$knownFile = Join-Path $SshProfile 'known_hosts'
+$knownFile = Get-KnownHostsFile
 if (Test-Path -LiteralPath $knownFile) {
     foreach ($m in $machines) {
         $name = if ($m[1] -eq 22) { $m[0] } else { "[$($m[0])]:$($m[1])" }
@@ -31,11 +31,11 @@ if (Test-Path -LiteralPath $knownFile) {
     }
 }
 
-# This machine's key in the profile, and its public half in the data folder's store.
+# This machine's key in the profile, and its public half in the data folder's store (clients/<name>.pub).
 $store = Join-Data 'Tunnel/SSH'
 $key = if ($ClientName) { Join-Path $SshProfile "${ClientName}_ed25519" } else { '' }
 $hasKey = [bool]$key -and (Test-Path -LiteralPath $key)
-$stored = [bool]$ClientName -and [bool](Get-ChildItem -LiteralPath $store -Recurse -File -Filter "${ClientName}_ed25519.pub" -ErrorAction Ignore)
+$stored = [bool]$ClientName -and [bool](Get-ChildItem -LiteralPath $store -Recurse -File -Filter "$ClientName.pub" -ErrorAction Ignore)
 
 # rclone.conf: a remote for one of the machines makes it built.
 $conf = Join-Data 'config/rclone/rclone.conf'
@@ -44,8 +44,8 @@ $remotes = @(if (Test-Path -LiteralPath $conf) {
 $machineRemotes = @($remotes | Where-Object { $_ -in 'base', 'laptop', 'work', 'home', 'dad', 'server', 'second' })
 
 # The step scripts say themselves what they keep: R2 keys, router passwords.
-$r2 = Get-Answer 'Set-R2Credentials.ps1' '-Describe'
-$routers = @((Get-Answer 'Set-RouterSecret.ps1' '-Describe').routers | Where-Object { $_ })
+$r2 = Get-Answer 'Set-R2Credentials.ps1' @{ Describe = $true }
+$routers = @((Get-Answer 'Set-RouterSecret.ps1' @{ Describe = $true }).routers | Where-Object { $_ })
 $saved = @($routers | Where-Object { $_.saved }).Count
 
 # A tunnel client: its version where Windows installs it, else its path on PATH.

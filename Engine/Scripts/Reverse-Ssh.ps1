@@ -28,9 +28,11 @@ function Select-TunnelPort([int[]] $Claimed, [int[]] $Listening, [int] $Kept) {
 # a path, or a name in Tunnel\SSH\servers; none means ssh's own defaults.
 function Get-Vps([string] $Target) {
     $entry = (Read-Json (Join-Data 'Tunnel/RemoteDesktop/config/targets.json')).$Target
-    if (-not $entry.host) { return $null }
+    # АДРЕСА writes MAIN VPS's address into lan, SECOND VPS's into host; either serves, as in Build-Transport.
+    $address = @(if ($Target -eq 'second') { $entry.host, $entry.lan } else { $entry.lan, $entry.host }) | Where-Object { $_ } | Select-Object -First 1
+    if (-not $address) { return $null }
     $login = if (-not $entry.key) { '' } elseif ([IO.Path]::IsPathRooted($entry.key)) { $entry.key } else { Join-Data "Tunnel/SSH/servers/$($entry.key)" }
-    [ordered]@{ target = $Target; host = $entry.host; user = ($entry.user ? $entry.user : 'root')
+    [ordered]@{ target = $Target; host = $address; user = ($entry.user ? $entry.user : 'root')
         sshPort = ($entry.sshPort ? [int]$entry.sshPort : 22); login = $login; port = 0; persistent = $false }
 }
 

@@ -5,10 +5,7 @@ param([switch] $Force, [switch] $NoPause)
 . "$PSScriptRoot/../DataRoot.ps1"
 $ErrorActionPreference = 'Stop'
 $targetsFile = Join-Path $DataRoot Tunnel RemoteDesktop config targets.json
-$conf = Join-Path $DataRoot config rclone rclone.conf
-$file = Join-Path $DataRoot Tunnel SSH known_hosts
-$named = if (Test-Path $conf) { Select-String -LiteralPath $conf -Pattern '^\s*known_hosts_file\s*=\s*(.+?)\s*$' | Select-Object -First 1 }
-if ($named) { $file = $named.Matches[0].Groups[1].Value }
+$file = Get-KnownHostsFile
 if (-not (Test-Path $targetsFile)) { Write-Output "[ключи] нет файла $targetsFile - впишите адреса кнопкой АДРЕСА"; exit 1 }
 $targets = Get-Content -Raw $targetsFile | ConvertFrom-Json
 $lines = [Collections.Generic.List[string]]@(if (Test-Path $file) { Get-Content $file })

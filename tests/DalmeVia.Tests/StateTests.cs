@@ -74,7 +74,7 @@ public class StateTests
             Click(dialog.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault));
             Until(() => File.Exists(Targets.File_) && (string?)window.FindControl<Button>("DataBadge")!.Content == System.IO.Path.GetFileName(beside));
             Assert.Equal(beside, Settings.Load().DataFolder);
-            Assert.Contains(Targets.Read(), t => t.Key == "base" && t.Lan == "127.0.0.1");
+            Assert.Contains(Targets.Read(), t => t.Key == "base" && !t.HasAddress);
             foreach (var folder in new[] { "Tunnel/SSH", "Tunnel/Export", "config/rclone" })
                 Assert.True(Directory.Exists(System.IO.Path.Combine(beside, folder)), folder);
             Assert.Equal(System.IO.Path.Combine(beside, "Tunnel", "SSH"), Sources.Get("store").Root);
@@ -99,8 +99,9 @@ public class StateTests
         Assert.Equal(7, window.FindControl<StackPanel>("SetupPrimaryBar")!.Children.Count);
         Assert.Equal(7, window.FindControl<StackPanel>("SetupToolsBar")!.Children.Count);
         Assert.Equal("profile", window.FindControl<FilePanel>("LeftPanel")!.SourceKey);
-        Until(() => states["DotSetupTargets"].State == "ok");
-        Assert.Equal(((ISolidColorBrush)App.Ink("DotOk")).Color, ((ISolidColorBrush)Field<Dictionary<string, Ellipse>>(window, "_dots")["DotSetupTargets"].Fill!).Color);
+        // The sample targets.json names no address yet.
+        Until(() => states["DotSetupTargets"].State == "warn");
+        Assert.Equal(((ISolidColorBrush)App.Ink("DotWarn")).Color, ((ISolidColorBrush)Field<Dictionary<string, Ellipse>>(window, "_dots")["DotSetupTargets"].Fill!).Color);
         Assert.Equal("idle", states["DotSetupTransport"].State);
         Assert.Equal("idle", states["DotWg"].State);
         Assert.Equal("idle", states["DotVpn"].State);
@@ -110,6 +111,39 @@ public class StateTests
         File.WriteAllText(script, "Set-Content (Join-Path $env:ABK_DATA 'config/rclone/rclone.conf') \"[base]`ntype = sftp\"");
         Field<JobRunner>(window, "_jobs").Enqueue([Scripts.Job("STEP", script, [], false, false)!]);
         Until(() => states["DotSetupTransport"].State == "ok");
+    });
+
+    /// <summary>Needs sshd on 127.0.0.1 (.ci/run).</summary>
+    [AvaloniaFact]
+    public void TheStepsTurnTheirCardsOkAndTheSummarySaysWhatTheyMade() => WithData((window, data) =>
+    {
+        var (name, client) = ($"state-test-{Guid.NewGuid():N}"[..20], Settings.Current.ClientName);
+        var key = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", name + "_ed25519");
+        Settings.Current.ClientName = name;
+        File.WriteAllText(Targets.File_, """{"base":{"lan":"127.0.0.1"},"router-base":{"lan":"127.0.0.2"}}""");
+        Job Step(string script, string secret, params string[] args)
+        {
+            var job = Scripts.Job("STEP", System.IO.Path.Combine("Engine", "Scripts", script), args, false, false)!;
+            foreach (var variable in new[] { "ABK_R2_ID", "ABK_R2_SECRET", "ABK_ROUTER_PASSWORD" }) job.Env[variable] = secret;
+            return job;
+        }
+        try
+        {
+            Field<JobRunner>(window, "_jobs").Enqueue([Step("New-ClientKey.ps1", "", "-Name", name), Step("Update-SshHosts.ps1", "", "-NoPause"),
+                Step("Set-R2Credentials.ps1", "S3RVER"), Step("Set-RouterSecret.ps1", "pw", "-Router", "router-base")]);
+            var states = Field<Dictionary<string, (string State, string Line)>>(window, "_dotStates");
+            Until(() => new[] { "DotSetupTargets", "DotSetupKeys", "DotSetupR2", "DotSetupRouter" }.All(dot => states.GetValueOrDefault(dot).State == "ok"));
+            Assert.Equal("ok", Field<JsonElement?>(window, "_setup")!.Value.GetProperty("hosts").GetString());
+            Click(window.FindControl<Button>("RefreshButton")!);
+            Until(() => Log(window).Contains("ключи R2: есть"));
+            Assert.Contains("ключи хостов: " + File.ReadAllLines(System.IO.Path.Combine(data, "Tunnel", "SSH", "known_hosts")).Length, Log(window));
+        }
+        finally
+        {
+            Settings.Current.ClientName = client;
+            File.Delete(key);
+            File.Delete(key + ".pub");
+        }
     });
 
     [AvaloniaFact]

@@ -41,7 +41,7 @@ public class TunnelTests
         Directory.CreateDirectory(Path.Combine(data, "Tunnel", "RemoteDesktop", "config"));
         File.WriteAllText(Path.Combine(data, "Tunnel", "RemoteDesktop", "config", "targets.json"), JsonSerializer.Serialize(new
         {
-            server = new { host = "127.0.0.1", user, key = TestKey },
+            server = new { lan = "127.0.0.1", user, key = TestKey },
             second = new { host = "127.0.0.1", user, key = TestKey, sshPort = secondPort },
         }));
         var removed = false;
