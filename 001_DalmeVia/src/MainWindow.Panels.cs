@@ -61,7 +61,6 @@ public partial class MainWindow
         MidNames.Click += (_, _) => ToClipboard(row => row.Name);
         MidPaths.Click += (_, _) => ToClipboard(row => Sources.RemotePath(Active.SourceKey, Sources.Child(Active.Path, row.Name)));
         LoadClouds();
-        OpenSection(_settings.Section);
     }
 
     /// <summary>Both panels take the section's ring and open its two default sources.</summary>

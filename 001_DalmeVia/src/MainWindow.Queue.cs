@@ -125,8 +125,12 @@ public partial class MainWindow
             var job = Across(Lang.F(move ? "ПЕРЕНОС {0}" : "КОПИРОВАНИЕ {0}", row.Name), verb, from.SourceKey, Sources.Child(from.Path, row.Name),
                 to.SourceKey, Sources.Child(to.Path, row.Name), false, move && row.IsDir ? ["--delete-empty-src-dirs"] : []);
             if (job == null) continue;
-            // rclone leaves the emptied source folder behind where the target folder was there before.
-            if (move && row.IsDir) job.OnSuccess = () => _jobs.Enqueue([RcloneJob(job.Title, job.Env, "rmdirs", job.Args[1])]);
+            // rclone leaves the emptied source folder behind where it did not just rename the folder.
+            if (move && row.IsDir) job.OnSuccess = async () =>
+            {
+                if ((await Rclone.Run(["lsjson", "--stat", job.Args[1]], 60, CancellationToken.None, job.Env)).Code == 0)
+                    _jobs.Enqueue([RcloneJob(job.Title, job.Env, "rmdirs", job.Args[1])]);
+            };
             jobs.Add(job);
         }
         _jobs.Enqueue([.. jobs]);
@@ -150,6 +154,11 @@ public partial class MainWindow
         if (panel.CursorRow is not { } row || panel.Path.Length == 0) return;
         var name = (await Dialog.Ask(this, "Переименовать", [row.Name], "ПЕРЕИМЕНОВАТЬ", label: "НОВОЕ ИМЯ", value: row.Name))?.Trim();
         if (string.IsNullOrEmpty(name) || name == row.Name) return;
+        if (panel.Rows.Any(other => other.Name == name))
+        {
+            Journal.Add(Lang.F("[очередь] {0} - отказ: {1}", Lang.F("ПЕРЕИМЕНОВАНИЕ {0}", row.Name), Lang.F("{0} уже есть", name)));
+            return;
+        }
         var (from, env) = Sources.SteadyPath(panel.SourceKey, Sources.Child(panel.Path, row.Name));
         var (to, _) = Sources.SteadyPath(panel.SourceKey, Sources.Child(panel.Path, name));
         _jobs.Enqueue([RcloneJob(Lang.F("ПЕРЕИМЕНОВАНИЕ {0}", row.Name), env, "moveto", from, to)]);

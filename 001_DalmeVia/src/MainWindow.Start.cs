@@ -57,6 +57,8 @@ public partial class MainWindow : Window
         WireTunnel();
         WirePages();
         WireRoutes();
+        // The pinned section opens once the routes are picked and SETUP's bar is wired, as from its button.
+        OpenSection(_settings.Section);
     }
 
     partial void WireLook();
@@ -145,6 +147,7 @@ public partial class MainWindow : Window
             inlines.Add(run);
             _logLines++;
         }
-        LogScroll.ScrollToEnd();
+        // After layout has grown the text, or the newest lines stay below the end.
+        Dispatcher.UIThread.Post(LogScroll.ScrollToEnd, DispatcherPriority.Background);
     }
 }

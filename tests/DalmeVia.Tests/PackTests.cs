@@ -40,13 +40,13 @@ public class PackTests
     [AvaloniaFact]
     public void PackMakesEachArchiveNamedAndTestedInTheOtherPanel()
     {
-        var (from, to) = (Folder("docs/a.txt", "b.txt"), Folder());
+        var (from, to) = (Folder("docs.2024/a.txt", "b.txt"), Folder());
         Settings.Current.Pack = new PackOptions { Formats = ["7z", "sfx"], Encryption = "names", Password = "pw", Prefix = "N_" };
         var (window, _) = Open(from, to);
         Accept<PackDialog>(window, "PackButton");
         Until(() => Log(window).Split('\n').Count(line => line.Contains(to) && line.Contains("проверен")) == 4);
-        Assert.Equal(["1_docs.7z", "1_docs.exe", "2_b.7z", "2_b.exe"], Directory.GetFiles(to).Select(Path.GetFileName).Order());
-        Assert.NotEqual(0, SevenZip("l", "-p", Path.Combine(to, "1_docs.7z")));
+        Assert.Equal(["1_docs.2024.7z", "1_docs.2024.exe", "2_b.7z", "2_b.exe"], Directory.GetFiles(to).Select(Path.GetFileName).Order());
+        Assert.NotEqual(0, SevenZip("l", "-p", Path.Combine(to, "1_docs.2024.7z")));
         Assert.Equal("", Settings.Current.Pack.Password);
         window.Close();
     }

@@ -73,11 +73,14 @@ public class PanelTests
         Assert.Contains(window.FindControl<FlowRow>("Bar")!.Children, c => c is Button { Content: "PORT 22 TCP PING" });
         Click(Section(window, "CLOUDS"));
         Assert.Contains("Google Drive", ToolTip.GetTip(TestData.SourceButton(left, "gdrive")) as string);
+        var setup = window.FindControl<ToggleButton>("SetupButton")!;
+        setup.IsChecked = true;
+        Click(setup);
         Click(window.FindControl<Button>("PinButton")!);
         window.Close();
         var again = new MainWindow();
         again.Show();
-        Assert.True(Section(again, "CLOUDS").IsChecked);
+        Assert.True(again.FindControl<ToggleButton>("SetupButton")!.IsChecked == true && again.FindControl<Grid>("SetupBar")!.IsVisible);
         again.Close();
     }
 

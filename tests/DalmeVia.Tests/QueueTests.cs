@@ -80,6 +80,12 @@ public class QueueTests
         Click(window, "MoveButton");
         Until(() => !Directory.Exists(Combine(a, "d")) && Idle(window));
         Assert.Equal("moved", File.ReadAllText(Combine(b, "d", "g.txt")));
+        // A folder the other side lacks is moved whole: no emptied folder is left to remove.
+        Put(Combine(a, "e", "h.txt"), "h");
+        foreach (var row in Rows(Left(window), 2)) row.Checked = row.Name == "e";
+        Click(window, "MoveButton");
+        Until(() => File.Exists(Combine(b, "e", "h.txt")) && Idle(window));
+        Assert.DoesNotContain("ПЕРЕНОС e: код", Log(window));
 
         Directory.CreateDirectory(Combine(a, "d"));
         window.FindControl<FilePanel>("RightPanel")!.Go("local", Combine(a, "d"), "");
@@ -96,6 +102,14 @@ public class QueueTests
         Press(window, Key.F7);
         Answer(window, "new");
         Until(() => Directory.Exists(Combine(a, "new")) && Idle(window));
+
+        Put(Combine(a, "taken"), "kept");
+        Point(Left(window), 2);
+        Press(window, Key.F2);
+        Answer(window, "taken");
+        Until(() => Log(window).Contains("taken уже есть"));
+        Assert.True(Directory.Exists(Combine(a, "new")) && File.ReadAllText(Combine(a, "taken")) == "kept");
+        File.Delete(Combine(a, "taken"));
 
         Point(Left(window), 1);
         Press(window, Key.F2);

@@ -64,10 +64,14 @@ public class RouteTests
         window.Close();
     }
 
+    /// <summary>Needs sshd on 127.0.0.1 with ~/.ssh/dalmevia_test_ed25519 authorized (.ci/run).</summary>
     [AvaloniaFact]
     public void BoardAnswerKeptAsDefaultLoadsOnNextStart()
     {
-        using var data = new TestData(Conf);
+        // BASE's own road is shut; VIA reaches this machine's sshd.
+        var key = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "dalmevia_test_ed25519");
+        using var data = new TestData(Conf.Replace("[base]\ntype = local", "[base]\ntype = sftp\nhost = 127.0.0.1\nport = 1").Replace("[base-via]\ntype = local",
+            $"[base-via]\ntype = sftp\nhost = 127.0.0.1\nport = 22\nuser = {Environment.UserName}\nkey_file = {key}"));
         var window = new MainWindow();
         window.Show();
         Click(window.FindControl<Button>("MidRoutes")!);
@@ -79,9 +83,12 @@ public class RouteTests
         Until(() => Settings.Current.Routes.GetValueOrDefault("base") == "via");
         window.Close();
         Sources.Picked = [];
+        Settings.Current.Section = "tunnel";
         var again = new MainWindow();
         again.Show();
         Assert.Equal("via", Sources.Picked["base"]);
+        // The first read of BASE already takes the default road.
+        Until(() => again.FindControl<FilePanel>("LeftPanel")!.Rows.Any(row => row.Name == "etc"));
         Assert.False(again.FindControl<Control>("RouteMoreDot")!.IsVisible);
         again.Close();
     }

@@ -62,7 +62,9 @@ public static class Archiver
     public static string? Lz4 => Find([Path.Combine("Tools", "PeaZip", "res", "bin", "lz4", "lz4.exe")], ["lz4.exe"]);
     public static string? Zstd => Find([Path.Combine("Tools", "PeaZip", "res", "bin", "zstd", "zstd.exe")], ["zstd.exe"]);
 
-    public static string BaseName(string path) => Path.GetFileNameWithoutExtension(path.TrimEnd('/', '\\'));
+    /// <summary>The archive's name from its source: a file loses its extension, a folder keeps its whole name.</summary>
+    public static string BaseName(string path) => Directory.Exists(path)
+        ? Path.GetFileName(path.TrimEnd('/', '\\')) : Path.GetFileNameWithoutExtension(path.TrimEnd('/', '\\'));
 
     /// <summary>Why the format cannot be chosen with this encryption; empty when it can.</summary>
     public static string DisabledReason(string formatId, string encryption) =>
