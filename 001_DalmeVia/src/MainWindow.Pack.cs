@@ -7,7 +7,7 @@ using DalmeVia.Views;
 
 namespace DalmeVia;
 
-/// <summary>Pack and unpack (J15): 7-Zip in the queue, one job per archive.</summary>
+/// <summary>Pack and unpack: 7-Zip in the queue, one job per archive.</summary>
 public partial class MainWindow
 {
     partial void WirePack()

@@ -55,13 +55,7 @@ public partial class MainWindow
         SettingsBody.Children.Clear();
         _into = null;
         Add(new TextBlock { Text = "SETTINGS", FontWeight = FontWeight.SemiBold, FontSize = 16, Margin = new(0, 0, 0, 8) });
-        var columns = new Grid { ColumnDefinitions = new("*,16,*") };
-        var left = new StackPanel { Spacing = 10 };
-        var right = new StackPanel { Spacing = 10 };
-        Grid.SetColumn(right, 2);
-        columns.Children.Add(left);
-        columns.Children.Add(right);
-        SettingsBody.Children.Add(columns);
+        var (left, right) = Columns();
 
         Open(left, "ПАПКА ДАННЫХ");
         Note("Ключи, адреса, конфиги и зеркала этой машины лежат в папке данных, а не в программе.");

@@ -174,9 +174,7 @@ public partial class MainWindow
             panel.ReloadNow();
     }
 
-    static string Names(IReadOnlyList<string> paths) =>
-        string.Join(", ", paths.Take(6).Select(p => Path.GetFileName(p.TrimEnd('/', '\\'))))
-        + (paths.Count > 6 ? " " + Lang.F("и ещё {0}", paths.Count - 6) : "");
+    static string Names(IReadOnlyList<string> paths) => ChoiceWindow.Names([.. paths.Select(p => Path.GetFileName(p.TrimEnd('/', '\\')))]);
 
     /// <summary>The F8 path: asks, sends local items to the recycle bin (and, where there is none or
     /// no room, asks once more and deletes them for good), removes remote items with rclone; true

@@ -8,7 +8,7 @@ using DalmeVia.Views;
 
 namespace DalmeVia;
 
-/// <summary>Search (J07) and marking by masks (J06).</summary>
+/// <summary>Search and marking by masks.</summary>
 public partial class MainWindow
 {
     static readonly (AgeLimit Age, string Caption)[] MaskAges =

@@ -53,7 +53,6 @@ public partial class MainWindow : Window
         WirePack();
         WireEdit();
         WireState();
-        WireSteps();
         WireTunnel();
         WirePages();
         WireRoutes();
@@ -68,7 +67,6 @@ public partial class MainWindow : Window
     partial void WirePack();
     partial void WireEdit();
     partial void WireState();
-    partial void WireSteps();
     partial void WireTunnel();
     partial void WirePages();
     partial void WireRoutes();

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using DalmeVia.Core;
@@ -20,16 +19,10 @@ public partial class MainWindow
     /// the launcher finds the bundled runtime on PATH. The lights are read again when it ends.</summary>
     void External(string cmdFile, string title, string[] args)
     {
-        if (Paths.Ps is not { } ps)
-        {
-            Journal.Add(Lang.T("[окно] не найден BriterelPs.exe: сценарии не запускаются"));
-            return;
-        }
+        if (Scripts.Runtime() is not var (ps, env)) return;
         var run = new Job { Title = title, File = "cmd.exe", Args = ["/c", Path.Combine(Paths.Root, "Tunnel", cmdFile), .. args] };
+        foreach (var (key, value) in env) run.Env[key] = value;
         run.Env["PATH"] = Path.GetDirectoryName(ps) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-        run.Env["ABK_DATA"] = DataRoot.Path_;
-        run.Env["ABK_ROOT"] = Paths.Root;
-        run.Env["NO_COLOR"] = "1";
         Journal.Add(Lang.F("[окно] в очереди: {0}", Lang.T(title)));
         _jobs.Enqueue([new Job
         {
@@ -43,15 +36,11 @@ public partial class MainWindow
     }
 
     /// <summary>MidPower: start the stopped tunnel service, stop the running one; Ctrl starts it even
-    /// where the networks overlap.</summary>
+    /// where the networks overlap. The script job's end repaints the button through RefreshState.</summary>
     void TogglePower()
     {
         if (!NeedData()) return;
-        RunSetup("WG BASE: ПИТАНИЕ", "Set-TunnelPower.ps1", Ctrl ? ["-Force"] : [], null, async () =>
-        {
-            if (await Describe("Set-TunnelPower.ps1", "-Describe") is JsonElement state)
-                PaintPower(Text(state, "power"));
-        });
+        RunSetup("WG BASE: ПИТАНИЕ", "Set-TunnelPower.ps1", Ctrl ? ["-Force"] : []);
     }
 
     /// <summary>The power button after the service's state: on, off, or none (not made).</summary>

@@ -120,13 +120,7 @@ public partial class MainWindow : Window
 		};
 		RenderOptions.SetBitmapInterpolationMode(logo, BitmapInterpolationMode.HighQuality);
 		Add(logo);
-		var columns = new Grid { ColumnDefinitions = new("*,16,*") };
-		var left = new StackPanel { Spacing = 10 };
-		var right = new StackPanel { Spacing = 10 };
-		Grid.SetColumn(right, 2);
-		columns.Children.Add(left);
-		columns.Children.Add(right);
-		SettingsBody.Children.Add(columns);
+		var (left, right) = Columns();
 		Open(left, "DALMEVIA");
 		Note("Копия MAIN VPS на этой машине и всё, без чего она бесполезна: ключи, клиент туннеля, доступ к домашним машинам. "
 			+ "Плюс снимок приватных архивов Build-стека в R2.");
@@ -145,6 +139,19 @@ public partial class MainWindow : Window
 		Row(Action("GITHUB", "Выпуски программы: github.com/Privedor/sync-tools.", () => Shell("https://github.com/Privedor/sync-tools/releases")));
 		// Walk runs last so it translates every control just added.
 		Lang.Walk(SettingsHost);
+	}
+
+	/// <summary>Two columns of a page's body, the left one and the right one.</summary>
+	(StackPanel Left, StackPanel Right) Columns()
+	{
+		var columns = new Grid { ColumnDefinitions = new("*,16,*") };
+		var left = new StackPanel { Spacing = 10 };
+		var right = new StackPanel { Spacing = 10 };
+		Grid.SetColumn(right, 2);
+		columns.Children.Add(left);
+		columns.Children.Add(right);
+		SettingsBody.Children.Add(columns);
+		return (left, right);
 	}
 
 	/// <summary>Открыть документ из Docs по языку окна; нет файла - написать в журнал.</summary>

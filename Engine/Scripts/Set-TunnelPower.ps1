@@ -1,8 +1,8 @@
 # Power of the WireGuard tunnel to BASE (service WireGuardTunnel$base, config
 # Tunnel\WireGuard\base.conf in the data folder): a run starts the stopped service and stops the
 # running one. It does not start where a network the tunnel leads to overlaps a network this
-# machine stands in, unless -Force. -Describe answers {power: on | off | none}.
-param([switch] $Describe, [switch] $Force)
+# machine stands in, unless -Force.
+param([switch] $Force)
 . "$PSScriptRoot/../DataRoot.ps1"
 $Service = 'WireGuardTunnel$base'
 $Conf = Join-Data 'Tunnel/WireGuard/base.conf'
@@ -38,7 +38,6 @@ function Get-LocalNetworks {
 
 if ($MyInvocation.InvocationName -eq '.') { return }
 $power = Get-Power
-if ($Describe) { [ordered]@{ power = $power } | ConvertTo-Json -Compress; exit 0 }
 if ($power -eq 'none') { "[туннель] служба $Service не заведена: сначала туннель до роутера BASE ставится на этой машине"; exit 1 }
 if ($power -eq 'on') {
     & sc.exe stop $Service | Out-Null

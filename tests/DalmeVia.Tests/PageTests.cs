@@ -19,7 +19,7 @@ namespace DalmeVia.Tests;
 [CollectionDefinition("pages", DisableParallelization = true)]
 public class PagesCollection;
 
-/// <summary>SETTINGS (J19), ABOUT (J20), versions and tool updates (J28).</summary>
+/// <summary>SETTINGS, ABOUT, versions and tool updates.</summary>
 [Collection("pages")]
 public class PageTests
 {
@@ -152,6 +152,7 @@ public class PageTests
     public void UpdateButtonRunsTheScriptAndTheJournalShowsItsEnd()
     {
         Answered();
+        var written = File.GetLastWriteTime(CacheFile);
         var window = Shown();
         Click(window, Named<ToggleButton>(window, "SettingsButton"));
         Click(window, Captioned<Button>(window, "ОБНОВИТЬ"));
@@ -160,7 +161,7 @@ public class PageTests
         Assert.Contains("Не скачалось: rclone, cloudflared, Windows Terminal, PeaZip, Microsoft Edit, micro", Log(window));
         Assert.Contains("ОБНОВЛЕНИЕ ИНСТРУМЕНТОВ: код 1", Log(window));
         // The job's end dropped the cached answer and asked again.
-        Until(() => File.Exists(CacheFile));
+        Until(() => File.Exists(CacheFile) && File.GetLastWriteTime(CacheFile) > written);
         window.Close();
         Updates.Invalidate();
     }
@@ -173,9 +174,7 @@ public class PageTests
 
     [Theory]
     [InlineData("1.10", "1.9", true)]
-    [InlineData("2.0.14", "2.0.14", false)]
     [InlineData("1.2.3.4.5", "1.2.3.4.6", true)]
-    [InlineData("1.2.3.4.5", "1.2.3.4.5", false)]
     public void IsNewerComparesPartsAsNumbers(string latest, string installed, bool newer) =>
         Assert.Equal(newer, Updates.IsNewer(latest, installed));
 

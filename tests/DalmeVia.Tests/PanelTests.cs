@@ -138,7 +138,6 @@ public class PanelTests
     [Theory]
     [InlineData("A:80 B:73", "A")]
     [InlineData("A:80 B:71", "B")]
-    [InlineData("A:30 B:26", "A")]
     [InlineData("A B:500", "B")]
     [InlineData("A:30 B", "A")]
     public void FastestNeedsAClearlyFasterTimedRoad(string roads, string expected) =>

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace DalmeVia.Tests;
 
-/// <summary>J02 data folder, J17 setup lights and state, J18 scripts run by the bundled PowerShell.</summary>
+/// <summary>The data folder, the setup lights and state, scripts run by the bundled PowerShell.</summary>
 public class StateTests
 {
     const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;

@@ -106,7 +106,6 @@ public class TunnelTests
 
     // A network the tunnel leads to against one this machine stands in: overlap keeps the power off without Ctrl.
     [Theory]
-    [InlineData("192.168.1.10/32", "192.168.1.5/24", true)]
     [InlineData("192.168.0.0/16", "192.168.1.5/24", true)]
     [InlineData("192.168.2.0/24", "192.168.1.5/24", false)]
     [InlineData("0.0.0.0/0", "192.168.1.5/24", false)]

@@ -107,22 +107,29 @@ public sealed class JobRunner
 /// <summary>The program's own PowerShell scripts (Engine\Scripts), run by the bundled runtime.</summary>
 public static class Scripts
 {
-    static (string File, List<string> Args, Dictionary<string, string> Env)? Command(string script, IEnumerable<string> args)
+    /// <summary>The bundled runtime and the environment the program's scripts run in; null, with the
+    /// journal saying so, when there is no runtime.</summary>
+    public static (string Ps, Dictionary<string, string> Env)? Runtime()
     {
         if (Paths.Ps is not { } ps)
         {
             Journal.Add(Lang.T("[окно] не найден BriterelPs.exe: сценарии не запускаются"));
             return null;
         }
-        var all = new List<string> { "-NoProfile", "-NonInteractive", "-File", Paths.Script(script) };
-        all.AddRange(args);
-        var env = new Dictionary<string, string>
+        return (ps, new Dictionary<string, string>
         {
             ["NO_COLOR"] = "1",
             ["POWERSHELL_TELEMETRY_OPTOUT"] = "1",
             ["ABK_DATA"] = DataRoot.Path_,
             ["ABK_ROOT"] = Paths.Root,
-        };
+        });
+    }
+
+    static (string File, List<string> Args, Dictionary<string, string> Env)? Command(string script, IEnumerable<string> args)
+    {
+        if (Runtime() is not var (ps, env)) return null;
+        var all = new List<string> { "-NoProfile", "-NonInteractive", "-File", Paths.Script(script) };
+        all.AddRange(args);
         return (ps, all, env);
     }
 

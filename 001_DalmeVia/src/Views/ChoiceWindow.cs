@@ -101,7 +101,7 @@ public class ChoiceWindow : Window
     protected static TextBlock Hint(string text) => new() { Text = Lang.T(text), Classes = { "note" }, TextWrapping = TextWrapping.Wrap };
 
     /// <summary>The first names, and how many more there are.</summary>
-    protected string Names(List<string> names) => names.Count <= 6
+    internal static string Names(IReadOnlyList<string> names) => names.Count <= 6
         ? string.Join(", ", names)
         : string.Join(", ", names.Take(6)) + " " + Lang.F("и ещё {0}", names.Count - 6);
 }
