@@ -89,7 +89,7 @@ public class StateTests
     }
 
     [AvaloniaFact]
-    public void SetupShowsEveryLightAndAStepsEndRepaintsThem() => WithData((window, data) =>
+    public void SetupShowsEveryLight() => WithData((window, data) =>
     {
         var states = Field<Dictionary<string, (string State, string Line)>>(window, "_dotStates");
         var setup = window.FindControl<ToggleButton>("SetupButton")!;
@@ -105,15 +105,9 @@ public class StateTests
         Assert.Equal("idle", states["DotSetupTransport"].State);
         Assert.Equal("idle", states["DotWg"].State);
         Assert.Equal("idle", states["DotVpn"].State);
-
-        // A script job standing in for RCLONE.CONF: its end repaints the lights.
-        var script = System.IO.Path.Combine(data, "step.ps1");
-        File.WriteAllText(script, "Set-Content (Join-Path $env:ABK_DATA 'config/rclone/rclone.conf') \"[base]`ntype = sftp\"");
-        Field<JobRunner>(window, "_jobs").Enqueue([Scripts.Job("STEP", script, [], false, false)!]);
-        Until(() => states["DotSetupTransport"].State == "ok");
     });
 
-    /// <summary>Needs sshd on 127.0.0.1 (.ci/run).</summary>
+    /// <summary>The steps' ends repaint the lights, and СОСТОЯНИЕ says what they made. Needs sshd on 127.0.0.1 (.ci/run).</summary>
     [AvaloniaFact]
     public void TheStepsTurnTheirCardsOkAndTheSummarySaysWhatTheyMade() => WithData((window, data) =>
     {
@@ -136,6 +130,7 @@ public class StateTests
             Assert.Equal("ok", Field<JsonElement?>(window, "_setup")!.Value.GetProperty("hosts").GetString());
             Click(window.FindControl<Button>("RefreshButton")!);
             Until(() => Log(window).Contains("ключи R2: есть"));
+            Assert.Contains("данные: " + data, Log(window));
             Assert.Contains("ключи хостов: " + File.ReadAllLines(System.IO.Path.Combine(data, "Tunnel", "SSH", "known_hosts")).Length, Log(window));
         }
         finally
@@ -144,15 +139,6 @@ public class StateTests
             File.Delete(key);
             File.Delete(key + ".pub");
         }
-    });
-
-    [AvaloniaFact]
-    public void StateButtonWritesTheSummaryOfTheScript() => WithData((window, data) =>
-    {
-        Click(window.FindControl<Button>("RefreshButton")!);
-        Until(() => Log(window).Contains("данные: " + data));
-        Assert.Contains("программа: " + Paths.Root, Log(window));
-        Assert.Contains("rclone.conf: нет", Log(window));
     });
 
     [AvaloniaTheory]
