@@ -189,8 +189,16 @@ public partial class MainWindow
     /// <summary>The system's folder picker.</summary>
     async Task<string?> PickFolder()
     {
-        var picked = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = Lang.T("Папка данных") });
-        return picked.Count > 0 ? picked[0].TryGetLocalPath() : null;
+        try
+        {
+            var picked = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = Lang.T("Папка данных") });
+            return picked.Count > 0 ? picked[0].TryGetLocalPath() : null;
+        }
+        catch (Exception error)
+        {
+            Journal.Add(Lang.F("[данные] папка не выбрана: {0}", error.Message));
+            return null;
+        }
     }
 
     /// <summary>Keep the folder in the settings, prepare it, and point sources, panels and lights at it.</summary>
