@@ -308,7 +308,7 @@ namespace DalmeVia
             }
 
             // A missing or non-integer port reads as 0, which the badge shows as "no".
-            int port = state.TryGetProperty("port", out JsonElement p) && p.TryGetInt32(out int n) ? n : 0;
+            int port = state.TryGetProperty("port", out JsonElement p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out int n) ? n : 0;
             string channel = alive
                 ? Lang.F(BeaconAlive, Text(state, "via"))
                 : Flag(state, "starting")
@@ -535,7 +535,7 @@ namespace DalmeVia
             {
                 bool alive = Flag(b, "alive");
                 bool made = Flag(b, "made");
-                int port = b.TryGetProperty("port", out JsonElement p) && p.TryGetInt32(out int n) ? n : 0;
+                int port = b.TryGetProperty("port", out JsonElement p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out int n) ? n : 0;
                 string beaconGrow = alive ? "ok" : made ? "warn" : "idle";
                 SetDot("DotBeacon", beaconGrow, alive
                     ? Lang.F(

@@ -168,9 +168,10 @@ public partial class MainWindow : Window
 	{
 		var job = Scripts.Job("ОБНОВЛЕНИЕ ИНСТРУМЕНТОВ", Path.Combine("Engine", "Scripts", "Update-Tools.ps1"), new[] { "-NoPause" }, true, true);
 		if (job == null) return;
-		// The handler stays subscribed after the job ends; the reference check makes sure only
-		// this job's completion refreshes the versions.
-		_jobs.Finished += (finished, _, _) => { if (ReferenceEquals(finished, job)) { Updates.Invalidate(); RefreshVersions(); } };
+		// The reference check makes sure only this job's completion refreshes the versions; the
+		// handler then takes itself off, so later presses do not pile handlers up.
+		Action<Job, int, bool>? done = null;
+		_jobs.Finished += done = (finished, _, _) => { if (ReferenceEquals(finished, job)) { _jobs.Finished -= done; Updates.Invalidate(); RefreshVersions(); } };
 		_jobs.Enqueue(new[] { job });
 	}
 
@@ -274,7 +275,7 @@ public partial class MainWindow : Window
 				var address = property.Name == "second" ? host.Length > 0 ? host : lan : lan.Length > 0 ? lan : host;
 				// A missing or non-integer sshPort shows as 22, so saving the form writes 22 back
 				// even when the file had no port.
-				var port = property.Value.TryGetProperty("sshPort", out var field) && field.TryGetInt32(out var number) ? number : 22;
+				var port = property.Value.TryGetProperty("sshPort", out var field) && field.ValueKind == JsonValueKind.Number && field.TryGetInt32(out var number) ? number : 22;
 				var source = Sources.Get(property.Name);
 				// Sources.Get may return an entry for a different key; only an exact key match
 				// supplies the label and tooltip, otherwise the caption comes from

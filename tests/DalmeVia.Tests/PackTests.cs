@@ -41,13 +41,16 @@ public class PackTests
     public void PackMakesEachArchiveNamedAndTestedInTheOtherPanel()
     {
         var (from, to) = (Folder("docs.2024/a.txt", "b.txt"), Folder());
-        Settings.Current.Pack = new PackOptions { Formats = ["7z", "sfx"], Encryption = "names", Password = "pw", Prefix = "N_" };
+        // LZ4 and the ZSTD wrapper, kept from a machine with their tools, drop out where they are not found.
+        Settings.Current.Pack = new PackOptions { Formats = ["lz4", "7z", "sfx"], SfxWrappers = ["zstd"], Encryption = "names", Password = "pw", Prefix = "N_" };
         var (window, _) = Open(from, to);
         Accept<PackDialog>(window, "PackButton");
         Until(() => Log(window).Split('\n').Count(line => line.Contains(to) && line.Contains("проверен")) == 4);
         Assert.Equal(["1_docs.2024.7z", "1_docs.2024.exe", "2_b.7z", "2_b.exe"], Directory.GetFiles(to).Select(Path.GetFileName).Order());
         Assert.NotEqual(0, SevenZip("l", "-p", Path.Combine(to, "1_docs.2024.7z")));
         Assert.Equal("", Settings.Current.Pack.Password);
+        Assert.Equal(["7z", "sfx"], Settings.Current.Pack.Formats);
+        Assert.Empty(Settings.Current.Pack.SfxWrappers);
         window.Close();
     }
 

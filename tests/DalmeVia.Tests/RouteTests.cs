@@ -25,12 +25,13 @@ public class RouteTests
         int Port(TcpListener l) => ((IPEndPoint)l.LocalEndpoint).Port;
         var (port, shut) = (Port(open), Port(closed));
         closed.Stop();
+        // A port written as text, first in the file, drops none of the targets after it.
         using var data = new TestData(Conf, $$"""
-            { "base": { "lan": "127.0.0.1", "host": "no-such.invalid", "sshPort": {{port}} },
+            { "work": { "lan": "", "sshPort": "22" },
+              "base": { "lan": "127.0.0.1", "host": "no-such.invalid", "sshPort": {{port}} },
               "laptop": { "lan": "127.0.0.1", "sshPort": {{shut}} },
               "server": { "host": "127.0.0.1", "sshPort": {{port}} },
               "second": { "lan": "no-such.invalid", "host": "127.0.0.1", "sshPort": {{port}} },
-              "work": { "lan": "" },
               "router-base": { "lan": "127.0.0.1", "sshPort": {{port}} } }
             """);
         var window = new MainWindow();

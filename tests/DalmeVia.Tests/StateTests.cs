@@ -105,6 +105,12 @@ public class StateTests
         Assert.Equal("idle", states["DotSetupTransport"].State);
         Assert.Equal("idle", states["DotWg"].State);
         Assert.Equal("idle", states["DotVpn"].State);
+        // A port written as text shows as 22 in the addresses' form.
+        File.WriteAllText(Targets.File_, """{"base":{"lan":"127.0.0.1","sshPort":"2222"}}""");
+        Click((Button)window.FindControl<StackPanel>("SetupPrimaryBar")!.Children[0]);
+        Until(() => window.OwnedWindows.Count == 1);
+        Assert.Contains(window.OwnedWindows[0].GetLogicalDescendants().OfType<TextBox>(), box => box.Text == "22");
+        window.OwnedWindows[0].Close();
     });
 
     /// <summary>The steps' ends repaint the lights, and СОСТОЯНИЕ says what they made. Needs sshd on 127.0.0.1 (.ci/run).</summary>

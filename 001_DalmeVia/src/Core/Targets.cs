@@ -131,7 +131,7 @@ public static class Targets
                     User              = Text("user"),
                     SshHost           = Text("sshHost"),
                     CloudflaredHost   = Text("cloudflaredHost"),
-                    SshPort           = one.TryGetProperty("sshPort", out var port)
+                    SshPort           = one.TryGetProperty("sshPort", out var port) && port.ValueKind == JsonValueKind.Number
                                         && port.TryGetInt32(out var number) ? number : 22,
                     KeyAuth           = !one.TryGetProperty("keyAuth", out var key)
                                         || key.ValueKind != JsonValueKind.False,

@@ -238,7 +238,8 @@ public partial class FilePanel : UserControl
         foreach (var button in _sourceButtons.Values)
             ToolTip.SetTip(button, Lang.T(Sources.Get((string?)button.Tag!).Tip));
         UpdateSourceCaptions();
-        foreach (var row in _listed) row.Colour = Palette.For(row.Name, row.IsDir, row.Modified);
+        // A found set's rows are named by their relative path; the colour goes by the bare name.
+        foreach (var row in _listed) row.Colour = Palette.For(ShowingFound ? System.IO.Path.GetFileName(row.Name) : row.Name, row.IsDir, row.Modified);
         // Columns are in pixels counted from the font that was on.
         FitColumns();
         // A new list instance, so the ItemsSource assignment in Display is a real change and the

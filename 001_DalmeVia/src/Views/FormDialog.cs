@@ -294,7 +294,16 @@ public static class FormDialog
             var first = cells.Count > 0 ? cells[0].Item3 : inputs.Count > 0 ? inputs[0].Item2 : null;
             first?.Focus();
         };
-        await dialog.ShowDialog(owner);
+        // Without an owner there is nothing to be modal over: the dialog shows on its own and
+        // its closing ends the wait.
+        if (owner != null) await dialog.ShowDialog(owner);
+        else
+        {
+            var closed = new TaskCompletionSource();
+            dialog.Closed += (_, _) => closed.TrySetResult();
+            dialog.Show();
+            await closed.Task;
+        }
         return result;
 
         FormAnswer Collect()

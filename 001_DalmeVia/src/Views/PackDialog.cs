@@ -147,6 +147,8 @@ public sealed class PackDialog : ChoiceWindow
         // back to "1", so exactly one level chip stays checked.
         if (Array.IndexOf(Archiver.Levels, _o.Level) < 0) _o.Level = "1";
 
+        // A saved format whose tool is not found here has no button and cannot be packed.
+        _o.Formats.RemoveAll(id => !_formats.ContainsKey(id));
         // Шифрование запрещает формат — выбор с него снимается, и кнопка гаснет с объяснением.
         foreach (var f in Archiver.Formats)
         {
@@ -155,10 +157,10 @@ public sealed class PackDialog : ChoiceWindow
             // Без pkg LZ4 недостижим вовсе: не обязательная, но не рабочая кнопка — не показываем.
             b.IsVisible = f.Id != "lz4" || Archiver.Lz4 != null;
             b.IsEnabled = reason.Length == 0;
-            // Removing the format from the options, not just disabling the button, keeps a
-            // disallowed format out of the result; switching encryption back does not restore it,
-            // and the user must tick it again.
-            if (reason.Length > 0) _o.Formats.Remove(f.Id);
+            // Removing the format from the options, not just disabling or hiding the button, keeps
+            // a disallowed or unreachable format out of the result; switching encryption back does
+            // not restore it, and the user must tick it again.
+            if (reason.Length > 0 || !b.IsVisible) _o.Formats.Remove(f.Id);
             b.IsChecked = _o.Formats.Contains(f.Id);
             ToolTip.SetTip(b, reason.Length > 0 ? Lang.T(reason) : null);
         }
@@ -172,6 +174,7 @@ public sealed class PackDialog : ChoiceWindow
         {
             // ZSTD-обёртка без pkg Zstd недоступна: иначе SFX не соберётся, и объект упадёт с ошибкой.
             b.IsEnabled = id != "zstd" || Archiver.Zstd != null;
+            if (!b.IsEnabled) _o.SfxWrappers.Remove(id);
             b.IsChecked = _o.SfxWrappers.Contains(id);
         }
 

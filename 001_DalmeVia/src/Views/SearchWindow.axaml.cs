@@ -268,14 +268,15 @@ public sealed class SearchWindow : Window
 		ToolTip.SetTip(_toPanel,
 			Lang.T("Показать найденное в активной панели плоским списком: оттуда F5 / F6 в соседнюю панель, F8 — удалить. Esc в панели возвращает папку."));
 		_toPanel.Click += (_, _) => FeedPanel();
-		// Cancelling first keeps a running search from refilling the grid after it has been
-		// cleared.
+		// Cancelling first, and forgetting what was searched, keeps a running search and the
+		// batches it already posted from refilling the grid after it has been cleared.
 		_clear.Click += (_, _) =>
 		{
 			// Throws the finished list away: the name filters, the masks and the
 			// switches go back to the default so the next search starts clean.
 			// The window stays open and the search line gets focus.
 			_run?.Cancel();
+			_searched = null;
 			_rows.Clear();
 			_toPanel.IsEnabled = false;
 			_status.Text = "";
@@ -473,8 +474,8 @@ public sealed class SearchWindow : Window
 				{
 					// Batches posted by a run that was stopped or replaced can still arrive after
 					// a newer search has cleared the grid; comparing against the current source
-					// drops them instead of mixing two result sets.
-					if (!ReferenceEquals(run, _run)) return;
+					// drops them instead of mixing two result sets; after ОЧИСТИТЬ nothing is searched.
+					if (!ReferenceEquals(run, _run) || _searched is null) return;
 					foreach (var f in batch) _rows.Add(new FoundRow
 					{
 						File = f,
@@ -485,7 +486,7 @@ public sealed class SearchWindow : Window
 				{
 					Avalonia.Threading.Dispatcher.UIThread.Post(() =>
 					{
-						if (!ReferenceEquals(run, _run)) return;
+						if (!ReferenceEquals(run, _run) || _searched is null) return;
 						// Under a minute shows tenths of seconds, e.g. 12.3 с; from a minute on it
 						// shows whole minutes and seconds, e.g. 95 s gives 1 мин 35 с.
 						string elapsed = p.Elapsed.TotalSeconds < 60
