@@ -49,7 +49,7 @@ public class SearchTests
         Assert.True(panel.ShowingFound);
         panel.ListArea.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
         Until(() => !panel.ShowingFound && panel.Rows.Count == 2);
-        // ОЧИСТИТЬ while the batches of a search wait to be shown: they stay out of the grid.
+        // ОЧИСТИТЬ while the batches of a search wait for the busy UI thread: they stay out of the grid.
         search.Start();
         Thread.Sleep(2000);
         Click(search.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "ОЧИСТИТЬ"));

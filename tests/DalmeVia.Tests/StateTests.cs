@@ -89,7 +89,7 @@ public class StateTests
     }
 
     [AvaloniaFact]
-    public void SetupShowsEveryLight() => WithData((window, data) =>
+    public void SetupShowsEveryLightAndTheAddressesForm() => WithData((window, data) =>
     {
         var states = Field<Dictionary<string, (string State, string Line)>>(window, "_dotStates");
         var setup = window.FindControl<ToggleButton>("SetupButton")!;
