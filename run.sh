@@ -11,4 +11,4 @@ export PATH="$PWD/stubs/bin:$PATH"
 # remote (R2) answers; rclone finds the system certificates by itself.
 unset AWS_CA_BUNDLE
 [ "${1:-}" = test ] && exec dotnet test DalmeVia.sln "${@:2}"
-exec dotnet run --project 001_DalmeVia/src/DalmeVia.csproj -- "$@"
+exec dotnet run --project Source/DalmeVia/DalmeVia.csproj -- "$@"
