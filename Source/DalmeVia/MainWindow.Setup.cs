@@ -223,7 +223,7 @@ namespace DalmeVia
                     routers.Select(item => new Choice(Text(item, "key"), Text(item, "label"),
                         Lang.T(RouterNotes.GetValueOrDefault(Text(item, "key"), "")) + " · " + Text(item, "address")))
                         .ToList(),
-                    "ДАЛЬШЕ");
+                    RouterNext);
                 if (picked is null)
                 {
                     return;
@@ -241,7 +241,7 @@ namespace DalmeVia
                     "",
                     Lang.T(RouterNote),
                 },
-                "СОХРАНИТЬ", Tone.Plain, null, null, true);
+                RouterOk, Tone.Plain, null, null, true);
             // A cancelled dialog and an empty password both end here without running the script.
             if (string.IsNullOrEmpty(password))
             {
@@ -267,7 +267,7 @@ namespace DalmeVia
                         new Choice("yes", RouterSharedYes, Lang.F(RouterSharedNote, names)),
                         new Choice("no", RouterSharedNo, RouterSingleNote),
                     },
-                    "ДАЛЬШЕ");
+                    RouterNext);
                 // Closing the choice dialog still saves the password, only without the -Shared
                 // argument.
                 if (choice is not null)
@@ -319,7 +319,7 @@ namespace DalmeVia
                             ? Lang.T(BeaconDown)
                             : Lang.T(BeaconNotMade);
 
-            FormAnswer? answer = await FormDialog.Ask(this, BeaconHead, "ДАЛЬШЕ",
+            FormAnswer? answer = await FormDialog.Ask(this, BeaconHead, BeaconNext,
                 new[]
                 {
                     Lang.F(BeaconMachine, Text(state, "name")),
@@ -434,8 +434,7 @@ namespace DalmeVia
                         SetupScript("Get-BeaconState.ps1"), new[] { "-Root", root }, true));
                     // Both scripts are started before either is awaited, so the two probes run at
                     // the same time.
-                    var (code, said) = await setup;
-                    JsonElement? setupSaid = StateOf((code, said));
+                    JsonElement? setupSaid = StateOf(await setup);
                     JsonElement? beaconSaid = StateOf(await beacon);
                     // The data root may have changed while the scripts ran; results for an old
                     // root are dropped so they never paint over the current one.
@@ -536,8 +535,8 @@ namespace DalmeVia
                 bool alive = Flag(b, "alive");
                 bool made = Flag(b, "made");
                 int port = b.TryGetProperty("port", out JsonElement p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out int n) ? n : 0;
-                string beaconGrow = alive ? "ok" : made ? "warn" : "idle";
-                SetDot("DotBeacon", beaconGrow, alive
+                string beaconState = alive ? "ok" : made ? "warn" : "idle";
+                SetDot("DotBeacon", beaconState, alive
                     ? Lang.F(
                         "SSH TUN: свой ssh держит канал через {0}, порт туннеля {1}; слушает ли порт - покажет осмотр",
                         Text(b, "via"), port)
@@ -607,10 +606,10 @@ namespace DalmeVia
             bool answered = false;
             try
             {
-                var (code, said) = await Task.Run(() => Scripts.Capture(
+                var answer = await Task.Run(() => Scripts.Capture(
                     SetupScript("Get-StateSummary.ps1"), new[] { "-Root", root }, true));
                 answered = true;
-                facts = StateOf((code, said));
+                facts = StateOf(answer);
             }
             catch
             {

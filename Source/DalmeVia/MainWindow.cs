@@ -303,7 +303,7 @@ public partial class MainWindow : Window
 			if (answer == null) return;
 			// The dialog hands the edited cells back in answer.Table by row and cell key, so the
 			// answer file is built from it, not from the rows as they were shown.
-			var out_ = new Dictionary<string, object> { ["rows"] = rows.ToDictionary(row => row.Key, row => (object)new
+			var out_ = new Dictionary<string, object> { ["rows"] = rows.ToDictionary(row => row.Key, row => new
 			{
 				address = answer.Table[row.Key]["address"],
 				user = answer.Table[row.Key]["user"],
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
 				: new List<string>();
 			// Имя из настроек, если оно уже есть; иначе то, что предлагает сценарий.
 			var guess = _settings.ClientName.Length > 0 ? _settings.ClientName : Text(info, "guess");
-			var answer = await FormDialog.Ask(this, KeyHead, "ЗАВЕСТИ",
+			var answer = await FormDialog.Ask(this, KeyHead, KeyOk,
 				new[]
 				{
 					Lang.F(KeyLocal, Text(info, "user"), Text(info, "computer")),
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
 					Journal.Add(Lang.T("[ключи] годятся латиница в нижнем регистре, цифры, тире и подчёркивание"));
 					return;
 				}
-				if (await Dialog.Ask(this, KeyFixHead, new[] { Lang.F(KeyTyped, name), Lang.F(KeyWillBe, better), "", Lang.T(KeyFixNote) }, "СОХРАНИТЬ") == null) return;
+				if (await Dialog.Ask(this, KeyFixHead, new[] { Lang.F(KeyTyped, name), Lang.F(KeyWillBe, better), "", Lang.T(KeyFixNote) }, KeyFixOk) == null) return;
 				name = better;
 			}
 			RunSetup("SSH-KEYGEN", "New-ClientKey.ps1", new[] { "-Name", name }, onSuccess: () =>

@@ -213,9 +213,9 @@ public static class Sources
         // stale LAN declarations from overriding retries that already succeeded.
         var roads = new List<(string Route, double? Ms)>();
         if (directUp && hasLan && Fresh(RouteMain))
-            roads.Add((RouteMain, RoadMs.TryGetValue("direct", out var mc) ? mc : (double?)null));
+            roads.Add((RouteMain, RoadMs.TryGetValue("direct", out var mc) ? mc : null));
         if (cloud && cf.Length > 0 && Fresh(RouteCf)) roads.Add((RouteCf, null));
-        if (secondUp && via.Length > 0 && Fresh(RouteVia)) roads.Add((RouteVia, RoadMs.TryGetValue("second", out var sv) ? sv : (double?)null));
+        if (secondUp && via.Length > 0 && Fresh(RouteVia)) roads.Add((RouteVia, RoadMs.TryGetValue("second", out var sv) ? sv : null));
         // Order matters: the first road added stays chosen unless a timed road beats it, so the
         // LAN road wins ties over CF and the relay.
         var picked = Fastest(roads);
@@ -463,13 +463,12 @@ public static class Sources
         var crumbs = new List<(string, string)> { (s.Label, s.Root) };
         if (path.Length == 0 || path == s.Root) return crumbs;
 
-        var rest = path;
         // Local sources under their root get crumbs relative to that root, so the first crumb is
         // the source label, not the drive.
-        if (!s.IsRemote && s.Root.Length > 0 && rest.StartsWith(s.Root, StringComparison.OrdinalIgnoreCase))
+        if (!s.IsRemote && s.Root.Length > 0 && path.StartsWith(s.Root, StringComparison.OrdinalIgnoreCase))
         {
             var at = s.Root;
-            foreach (var part in rest[s.Root.Length..].Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries))
+            foreach (var part in path[s.Root.Length..].Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries))
             {
                 at = at.TrimEnd('/', '\\') + "/" + part;
                 crumbs.Add((part, at));
@@ -477,8 +476,8 @@ public static class Sources
             return crumbs;
         }
 
-        var acc = rest.StartsWith('/') || rest.StartsWith('\\') ? "/" : "";
-        foreach (var part in rest.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries))
+        var acc = path.StartsWith('/') || path.StartsWith('\\') ? "/" : "";
+        foreach (var part in path.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries))
         {
             acc = acc.Length > 0 && !acc.EndsWith('/') && !acc.EndsWith('\\') ? acc + "/" + part : acc + part;
             // A drive crumb gets a trailing slash, so clicking "C:" opens the drive root rather

@@ -241,7 +241,7 @@ public static class FormDialog
             ToolTip.SetTip(add, Lang.T("Добавить в список ещё одну строку"));
             // RoutePanel appends its row to routeLines, so the last entry is the row just added
             // and its first cell gets focus.
-            add.Click += (_, _) => { box.Children.Add(RoutePanel("")); var lines2 = routeLines; lines2[^1].Item1[0].Focus(); Say(); };
+            add.Click += (_, _) => { box.Children.Add(RoutePanel("")); routeLines[^1].Item1[0].Focus(); Say(); };
             plate.Children.Add(new StackPanel { Orientation = Orientation.Horizontal,
                 Children = { add, routesSaid } });
             // Shows the summary for the initial routes before any edit.

@@ -138,7 +138,7 @@ public sealed class PackDialog : ChoiceWindow
     void Sync()
     {
         // Set before the fields are read so that any TextChanged raised while Sync runs does not
-        // re-enter Sync; cleared at the end, so every exit path must reach line 182.
+        // re-enter Sync; cleared at the end, so every exit path must reach its last line.
         _quiet = true;
         _o.Password = _password.Text ?? "";
         (_o.Prefix, _o.Suffix) = (_prefix.Text ?? "", _suffix.Text ?? "");

@@ -498,7 +498,7 @@ public sealed class SearchWindow : Window
 						// then a user stop; a finished full search shows only the counts.
 						_status.Text = !p.Done ? Lang.T("ищу…") + " " + line
 							: p.Trouble.Length > 0 ? Lang.F("не дочитано: {0}", p.Trouble) + " · " + line
-							: p.Cut ? Lang.F("показаны первые {0} - уточните запрос", 50000) + " · " + line
+							: p.Cut ? Lang.F("показаны первые {0} - уточните запрос", SearchRun.Cap) + " · " + line
 							: run.IsCancellationRequested ? Lang.T("остановлено") + " · " + line
 							: line;
 					});
